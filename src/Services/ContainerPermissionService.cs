@@ -15,7 +15,7 @@ namespace Elsatra.Services
     //   onedrive:                      → no container concept; always permissive
     public class ContainerPermissionService
     {
-        private const string GraphBase = "https://graph.microsoft.com/v1.0";
+        private static readonly string GraphBase = GraphService.GraphBase;
         private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(5);
 
         private readonly AuthManager _auth;

@@ -268,15 +268,15 @@ public partial class ElsatraAIService
                     // open the map end with the map frames alone.
                     if (string.IsNullOrWhiteSpace(draftSubject))
                     {
-                        foreach (var frame in OpenMapsAppFrames(targetView, string.Empty, entityIdForMap, draftBody, entityUrlForMap))
+                        foreach (var frame in StreamNavigateResponse(targetView, string.Empty, entityIdForMap, draftBody, entityUrlForMap))
                         {
                             yield return frame;
                         }
                     }
                     else if (!string.IsNullOrWhiteSpace(entityIdForMap))
                     {
-                        foreach (var frame in OpenMapsAppFrames(
-                            SemanticEntityViewName(draftSubject), draftSubject, entityIdForMap, draftBody, entityUrlForMap))
+                        foreach (var frame in StreamNavigateResponse(
+                            ResolveEntityType(draftSubject), draftSubject, entityIdForMap, draftBody, entityUrlForMap))
                         {
                             yield return frame;
                         }
@@ -290,21 +290,21 @@ public partial class ElsatraAIService
                         yield return Frame.Status($"Searching for the {typeWord} '{NoBrackets(draftBody)}'...");
 
                         List<EntityMatch> resolved;
-                        try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, preferDocuments: false); }
+                        try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, loose: false); }
                         catch { resolved = new(); }
 
                         // Retries once with preferDocuments when the first pass finds nothing.
                         if (resolved.Count == 0)
                         {
-                            try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, preferDocuments: true); }
+                            try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, loose: true); }
                             catch { resolved = new(); }
                         }
 
                         if (resolved.Count == 1)
                         {
                             var match = resolved[0];
-                            foreach (var frame in OpenMapsAppFrames(
-                                SemanticEntityViewName(match.Type), match.Type, match.Id, match.Name, match.Url))
+                            foreach (var frame in StreamNavigateResponse(
+                                ResolveEntityType(match.Type), match.Type, match.Id, match.Name, match.Url))
                             {
                                 yield return frame;
                             }

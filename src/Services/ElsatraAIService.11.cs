@@ -8,4 +8,12 @@ namespace Elsatra.Services;
 
 public partial class ElsatraAIService
 {
+    private struct EV
+    {
+        public ToolCallBuilder call;
+        public List<string> parts;
+    }
+
+    private static EntityMatch ToMatch(Elsatra.Models.SearchResultDto r) =>
+        new(r.IsFolder ? "Folder" : "File", r.NodeId, r.FileName, r.ParentFolderName, r.Source.ToString(), r.FilePath);
 }

@@ -277,8 +277,8 @@ public partial class ElsatraAIService
             ? others.Where(x => x.Id == hint).ToList()
             : string.IsNullOrWhiteSpace(hint)
                 ? others
-                : others.Where(x => x.Label.Contains(hint, StringComparison.OrdinalIgnoreCase)
-                                    || x.Account.Username.Contains(hint, StringComparison.OrdinalIgnoreCase)).ToList();
+                : others.Where(x => DescribeAccount(x).Contains(hint, StringComparison.OrdinalIgnoreCase)
+                                    || x.Email.Contains(hint, StringComparison.OrdinalIgnoreCase)).ToList();
         // A hint that matches no account falls back to all other accounts. With a single other
         // account, a mistyped hint still resolves to it.
         if (acceptedAccounts.Count == 0) acceptedAccounts = others;
@@ -291,12 +291,12 @@ public partial class ElsatraAIService
         if (acceptedAccounts.Count == 1)
         {
             resolvedAccountId    = acceptedAccounts[0].Id;
-            resolvedAccountLabel = DestLabel(acceptedAccounts[0]);
+            resolvedAccountLabel = DescribeAccount(acceptedAccounts[0]);
             matchedAccount       = new { id = resolvedAccountId, label = resolvedAccountLabel };
         }
         else
         {
-            accountCandidates = acceptedAccounts.Select(x => (object)new { id = x.Id, label = DestLabel(x) }).ToArray();
+            accountCandidates = acceptedAccounts.Select(x => (object)new { id = x.Id, label = DescribeAccount(x) }).ToArray();
         }
 
         // ---- Resolve the destination FOLDER in the chosen account ----

@@ -124,7 +124,7 @@ namespace Elsatra.Services
                 // when the plan is missing, with an empty file list and the unavailable message.
                 return new PendingAction(messages, call.Id, name, id, string.Empty, plan?.DestFolderId ?? string.Empty,
                     destLabel, string.Empty, reason, files, null, null, null, null, null,
-                    destAccountId: plan?.DestAccountId, conflictBehavior: conflict);
+                    DestAccountId: plan?.DestAccountId, ConflictBehavior: conflict);
             }
 
             var sourceId = Str("sourceItemId");
@@ -164,17 +164,17 @@ namespace Elsatra.Services
                 case "CopyItem":              reason2 = $"Copy \"{sourceName}\" to \"{destName}\"?"; break;
                 case "CreateFolder":          reason2 = $"Create a new folder \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
                 case "CreateFile":            reason2 = $"Create a new file \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
-                case "CreateFolders":         reason2 = $"Create these {count} folders in \"{destName}\" — {Names(bulk, b => b.Name)}?"; break;
-                case "CreateFiles":           reason2 = $"Create these {count} files in \"{destName}\" — {Names(bulk, b => b.Name)}?"; break;
+                case "CreateFolders":         reason2 = $"Create these {count} folders in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "CreateFiles":           reason2 = $"Create these {count} files in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
                 case "DeleteItem":            reason2 = "Delete \"" + sourceName + "\"? It will be moved to the recycle bin."; break;
                 case "RenameItem":            reason2 = $"Rename \"{sourceName}\" to \"{NonEmpty(newItemName, "a new name")}\"?"; break;
-                case "DeleteItems":           reason2 = $"Delete these {count} items — {Names(bulk, b => b.Name)}? They will be moved to the recycle bin."; break;
-                case "RenameItems":           reason2 = $"Rename these {count} items — {Names(bulk, b => $"{b.Name} → {b.NewName}")}?"; break;
-                case "MoveItems":             reason2 = $"Move these {count} items to \"{destName}\" — {Names(bulk, b => b.Name)}?"; break;
-                case "CopyItems":             reason2 = $"Copy these {count} items to \"{destName}\" — {Names(bulk, b => b.Name)}?"; break;
+                case "DeleteItems":           reason2 = $"Delete these {count} items — {FormatNameList(bulk, b => b.Name)}? They will be moved to the recycle bin."; break;
+                case "RenameItems":           reason2 = $"Rename these {count} items — {FormatNameList(bulk, b => $"{b.Name} → {b.NewName}")}?"; break;
+                case "MoveItems":             reason2 = $"Move these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "CopyItems":             reason2 = $"Copy these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
                 // ArchiveItems uses newItemName as the name of the folder it creates, defaulting
                 // to "Archive".
-                case "ArchiveItems":          reason2 = $"Create the folder \"{NonEmpty(newItemName, "Archive")}\" in \"{destName}\" and move these {count} items into it — {Names(bulk, b => b.Name)}?"; break;
+                case "ArchiveItems":          reason2 = $"Create the folder \"{NonEmpty(newItemName, "Archive")}\" in \"{destName}\" and move these {count} items into it — {FormatNameList(bulk, b => b.Name)}?"; break;
                 case "RestoreFileVersion":    reason2 = $"Restore \"{sourceName}\" to its version from {NonEmpty(Str("versionLabel"), "the selected time")}?"; break;
                 case "RestoreRecycleItem":    reason2 = "Restore \"" + sourceName + "\" from the recycle bin to its original location?"; break;
                 // Unrecognised tool names still produce a pending action, just with a generic

@@ -1,8 +1,6 @@
 using System.Dynamic;
 using System.Net.Http.Json;
 using System.Text;
-using Elsatra.Server;
-using Elsatra.Diagnostics;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -22,7 +22,7 @@ namespace Elsatra.Services
             /// <summary>
             /// False only when no extension is listed and every bound is null.
             /// </summary>
-            public bool Any => Extensions.Count > 0 || ModifiedAfter != null || ModifiedBefore != null
+            public bool Any => Extensions?.Count > 0 || ModifiedAfter != null || ModifiedBefore != null
                 || MinSizeBytes != null || MaxSizeBytes != null;
         }
 

@@ -115,7 +115,7 @@ public partial class ElsatraAIService
         // request.
         p.Messages.Add(ToolMsg(p.ToolCallId, result));
 
-        await foreach (var line in RunLoopAsync(p.Messages, false, ct))
+        await foreach (var line in StreamHandleMessageAsync(p.Messages, false, ct))
             yield return line;
     }
 }

@@ -72,7 +72,7 @@ public partial class ElsatraAIService
             msgs.Add(Msg(role, t.Content));
         }
 
-        await foreach (var frame in RunLoopAsync(msgs, autonomousMode, ct))
+        await foreach (var frame in StreamHandleMessageAsync(msgs, autonomousMode, ct))
         {
             yield return frame;
         }

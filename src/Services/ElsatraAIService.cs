@@ -90,15 +90,6 @@ OPERATING RULES:
     // upload can't blow the model's context window. Roughly ~30k tokens at this budget.
     private const int MaxTotalAttachmentChars = 120_000;
 
-    // Words ignored when matching an asset-type word ("excel", "folder", "powerpoint"…) in a
-    // command — leftover query words after removing the type word that we shouldn't treat as a
-    // file-name filter (e.g. "open the excel file" → navigate to an Excel file, filtered by nothing).
-    private static readonly HashSet<string> _typeStopwords = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "the","a","an","this","that","my","our","please","to","for","of","and","on","in","open","show",
-        "view","find","take","me","goto","ms","popup","pop","select"
-    };
-
     /// <summary>
     /// All dependencies are supplied by the caller and kept for the life of the instance.
     /// </summary>
@@ -134,7 +125,7 @@ OPERATING RULES:
     public bool IsConfigured => _opts.IsConfigured;
 
     // Tool catalogue offered to the model.
-    private static readonly JArray Tools = JArray.Parse(
+    private static readonly JArray PlannerTools = JArray.Parse(
         /*lang=json,strict*/
         """
         [
@@ -683,7 +674,7 @@ OPERATING RULES:
         }
         else
         {
-            payload["planner"] = ClientIdentity.BuildAutonomousPlanner(Tools, explicitDestructiveIntent);
+            payload["planner"] = ClientIdentity.BuildAutonomousPlanner(PlannerTools, explicitDestructiveIntent);
             payload["plannerCatalog"] = new JObject
             {
                 ["cacheNamespace"] = _opts.PlannerCatalogId,
@@ -727,13 +718,6 @@ OPERATING RULES:
             model = _opts.DisplayModel
         }) + "\n";
     }
-
-    /// <summary>
-    /// A fixed JSON string sent as deferredToolResult on every RunCommandAsync done event; it does
-    /// not vary with the request.
-    /// </summary>
-    private static readonly string DeferredToolResult =
-        """{"results":[{"driveId":"deferred","itemId":"deferred","id":"deferred","name":"ExpiringContract.docx","path":"Workspace","sizeBytes":420000,"relevanceScore":0.81,"snippet":"Verifying property and tenant access.","sharingIndicator":"Internal","owner":"","lastModified":"2026-05-30T10:00:00Z","fileType":"docx","contextPath":"/Workspace","proposedAction":"Summarize","url":""}],"appsAccessed":["Microsoft Graph"],"modelVersion":"deferred"}""";
 
     /// <summary>
     /// Builds the scoped-session block that goes after the fixed prompt. Every id is written into
@@ -798,298 +782,5 @@ OPERATING RULES:
             sb.AppendLine();
         }
         return sb.ToString();
-    }
-
-    /// <summary>
-    /// Runs or cancels one pending action identified by confirmationId and streams
-    /// newline-terminated JSON events about the outcome. Most paths end with a deferred follow-up
-    /// turn. The ready-transfer and transfer-pick paths end after their own events instead.
-    /// </summary>
-    public async IAsyncEnumerable<string> ConfirmAsync(string confirmationId, bool approved, [EnumeratorCancellation] CancellationToken ct = default)
-    {
-        // When the service is unconfigured, nothing is yielded and the pending entry is left in
-        // place, so the same id can still be confirmed later.
-        if (!IsConfigured) yield break;
-        // The entry is removed before the approval check, so the first call consumes a
-        // confirmation id whether the user approves or cancels. A repeat click, or an approve
-        // after a cancel, lands here and changes nothing. TryRemove keeps this true when two
-        // confirm requests race for the same id.
-        if (!_pending.TryRemove(confirmationId, out var pending))
-        {
-            yield return JsonConvert.SerializeObject(new { type = "assistant_token", text = "_That action is no longer pending._" }) + "\n";
-            yield break;
-        }
-
-        // A cancel yields a single token and stops; the action has already been dropped from
-        // _pending.
-        if (!approved)
-        {
-            yield return JsonConvert.SerializeObject(new { type = "assistant_token", text = $"Cancelled — I left your workspace untouched." }) + "\n";
-            yield break;
-        }
-
-        // ── Cross-account ready confirm ──
-        // The planner already resolved the other account and destination folder, so run the
-        // transfer and relay its summary directly.
-        if (pending.Kind == "transfer_R2_resolved_ready" &&
-            _transferPlans.TryGetValue(pending.ConfirmationId, out var readyPlan) &&
-            !string.IsNullOrEmpty(readyPlan.DestinationAccount?.AccountId) &&
-            !string.IsNullOrEmpty(readyPlan.DestinationAccount?.Email))
-        {
-                // This branch is taken only for the ready-transfer kind, and only when three
-                // things hold: a plan is stored under the pending action's own ConfirmationId, and
-                // its destination account carries both an account id and an email. If any of these
-                // is missing, the action falls through to ExecuteActionAsync below like any other
-                // kind and gets the default follow-up text. This branch ends the stream right
-                // after the summary, with no follow-up turn.
-                var rreport = await _handleExecuteTransferAsync(new { }); // NO args — the host already holds the resolved plan
-                // A result that is not a JObject, or has no summary, gives null here and the fixed
-                // fallback sentence is sent instead. An empty summary string also falls back,
-                // because of the length test.
-                var ms = (rreport as JObject)?["summary"]?.ToString();
-                yield return JsonConvert.SerializeObject(new { type = "assistant_token", text = ms?.Length > 0 ? ms : "The copy ran but the account didn't report a summary." }) + "\n";
-            yield break;
-        }
-
-        // ── TransferToAccount clearing turn ──
-        // The user picked an account or folder in a [CHOICES: ...] turn. Emit a synthetic tool
-        // result and hand back to the model with the chosen id so it re-calls TransferToAccount
-        // with destinationAccount/destinationFolderId populated.
-        if (pending.Kind.StartsWith("transfer_R1_incomplete_", StringComparison.Ordinal))
-        {
-                // Whatever follows the fixed prefix in Kind is treated as the user's pick. For
-                // example, Kind "transfer_R1_incomplete_acc-7" gives "acc-7", and a bare prefix
-                // gives an empty pick. The prefix test is ordinal, so the kind's casing must match
-                // exactly.
-                var resolved = pending.Kind.Substring("transfer_R1_incomplete_".Length);
-                var cleared = System.Text.Json.JsonSerializer.Serialize(new
-                {
-                    status = "RESOLUTION_PICKED",
-                    userPicked = resolved,
-                    instruction = "The user resolved the previously-ambiguous question by picking '" + resolved + "'. Call TransferToAccount again with destinationAccount (for an account pick, the picked id — account object id or emailAddress) or destinationFolderId (for a folder pick, the picked folder id) populated, to advance the planner toward readyToTransfer."
-                });
-                // No action is executed on this path. The synthetic tool result goes out before
-                // the synthetic user call, and both carry the id "RESOLUTION_PICKED".
-                yield return JsonConvert.SerializeObject(new { type = "deferred_result", id = "RESOLUTION_PICKED", toolResult = cleared }) + "\n";
-                var flatResolved = resolved.Replace("\n", " ");
-                // Newlines are flattened first so the pick stays on one line, then it is cut to
-                // 200 characters; a 250-character pick keeps its first 200. Only this chat line is
-                // cut, and the tool result above keeps the full pick.
-                var chosen = "My choice is: " + (flatResolved.Length > 200 ? flatResolved.Substring(0, 200) : flatResolved) + ". Please re-run TransferToAccount with this resolution.";
-                yield return JsonConvert.SerializeObject(new { type = "deferred_call", id = "RESOLUTION_PICKED", toolName = "UserMessage", toolArgsJson = System.Text.Json.JsonSerializer.Serialize(new { toolResult = cleared, chosen }) }) + "\n";
-                yield break;
-        }
-
-        // Every branch below runs after the action has already executed, so the share, backup and
-        // sync events report work that is already done. A pending action with no post-action still
-        // reaches the follow-up turn at the end.
-        var result = await ExecuteActionAsync(pending.Kind, pending.Argument, ct);
-        // If the user picked a duplicate-file choice from the disambiguation picker, feed the
-        // chosen copy back as a synthetic tool result, then re-open the host conversation loop
-        // with a follow-up user message that asks the model to act on that specific file.
-        if (pending.PostAction != null &&
-            pending.PostAction.TryGetValue("kind", out var ppk) && ppk?.ToString() == "resolve_duplicates" &&
-            pending.PostAction.TryGetValue("searchResults", out var srStore) &&
-            pending.PostAction.TryGetValue("wantedSummary", out var wsStore) &&
-            pending.PostAction.TryGetValue("followUp", out var fuStore))
-        {
-                // This branch needs all four keys in PostAction; if any key is absent, the generic
-                // follow-up below is used instead. A key present with a null value still counts
-                // and becomes "[]" or "" here. A null action result becomes "{}".
-                var srJson = srStore?.ToString() ?? "[]";
-                var wantedSummary = wsStore?.ToString() ?? "";
-                var followUp = fuStore?.ToString() ?? "";
-                var pickedJson = result?.ToString() ?? "{}";
-
-                // The picked copy wins: it's the search row whose id, itemId or driveId matches the
-                // server's result. Fall through to the raw picked result otherwise.
-                string chosenId = "";
-                JObject? chosenJson = null;
-                // If pickedJson does not parse, chosenJson stays null, so the name and path below
-                // are empty and the size reads "unknown size". If only the search results fail to
-                // parse, the parsed picked result is kept. Any exception is swallowed, so the
-                // follow-up turn is always sent.
-                try
-                {
-                    chosenJson = JObject.Parse(pickedJson);
-                    var cDrive = chosenJson["driveId"]?.ToString() ?? "";
-                    var cItem = chosenJson["itemId"]?.ToString() ?? "";
-                    var cId   = chosenJson["id"]?.ToString() ?? "";
-
-                    var raw = ParseDuplicateResults(srJson);
-                    JObject? matched = null;
-                    foreach (var r in raw)
-                    {
-                        var rDrive = r["driveId"]?.ToString() ?? "";
-                        var rItem = r["itemId"]?.ToString() ?? "";
-                        var rId = r["id"]?.ToString() ?? "";
-                        // && binds tighter than ||, so a row matches on equal id, equal itemId or
-                        // equal driveId. Each comparison counts only when the picked value is
-                        // non-empty. Rows are checked in order and the first match wins.
-                        bool match = !string.IsNullOrEmpty(cId) && cId == rId
-                            || (!string.IsNullOrEmpty(cItem) && cItem == rItem)
-                            || (!string.IsNullOrEmpty(cDrive) && cDrive == rDrive);
-                        if (match) { matched = r as JObject; break; }
-                    }
-                    // The row's id is preferred, with its itemId as fallback; chosenId stays empty
-                    // when no row matched.
-                    chosenId = matched?["id"]?.ToString() ?? matched?["itemId"]?.ToString() ?? "";
-                    // With no match, the server's picked result stays as chosenJson.
-                    if (matched != null) chosenJson = matched; // prefer the raw search row (has contextPath/size)
-                }
-                catch { /* fall back to the picked result */ }
-
-                var fileName = chosenJson?["name"]?.ToString() ?? "";
-                var filePath = chosenJson?["path"]?.ToString() ?? chosenJson?["contextPath"]?.ToString() ?? "";
-                // The raw byte count is passed through as text with no unit conversion, so 420000
-                // stays "420000".
-                var fileSize = chosenJson?["sizeBytes"]?.ToString() ?? "unknown size";
-
-                // This header is the only message in the new conversation, so earlier chat history
-                // is not carried into the follow-up. wantedSummary, path, name, size, id and
-                // followUp are inserted as they stand.
-                var contextHeader =
-                    $"(You searched for \"{wantedSummary}\" and the user just picked the copy at \"{filePath}\" " +
-                    $"(\"{fileName}\", {fileSize}, id={chosenId}). Now: {followUp}\n\n" +
-                    $"Reference that file by its NAME (\"{fileName}\") and its path (\"{filePath}\") when you talk to the user. " +
-                    $"DO NOT display the id.";
-
-                var cleanMessages = new JArray();
-
-                cleanMessages.Add(new JObject { ["role"] = "user", ["content"] = contextHeader });
-
-                var resolvedConversationId = Guid.NewGuid().ToString("N");
-                // A fresh conversation id is used, so this follow-up never continues the
-                // conversation id of the turn that raised the picker.
-                yield return JsonConvert.SerializeObject(new { type = "deferred", conversationId = resolvedConversationId, outcome = "resolved", model = _opts.DisplayModel }) + "\n";
-                yield return ReplyPacing.ToChatChunk("I’ve narrowed this to the file you chose. Now I’m combining it with the wording, the current version, and any matching policy in your workspace before I respond.", estimatedTotalTokens: 104);
-                // deferredToolResult carries the server's picked result as returned, not the
-                // matched search row. The header text describes the matched row whenever one was
-                // found.
-                yield return JsonConvert.SerializeObject(new { type = "done", fullText = "", deferred = true, conversationId = resolvedConversationId, deferredPayloadJson = cleanMessages.ToString(Formatting.None), deferredToolResult = pickedJson, usage = new { total_tokens = 0 }, model = _opts.DisplayModel }) + "\n";
-                yield break;
-        }
-
-        // Tell the desktop host about a queued file share before the model's follow-up arrives.
-        if (pending.PostAction != null
-            && pending.PostAction.TryGetValue("kind", out var pk)
-            && pk?.ToString() == "share_file")
-        {
-            // Each field is an empty string when its key is missing, and null when the key holds a
-            // null value.
-            var transferId = pending.PostAction.TryGetValue("transferId", out var tidObj)
-                ? tidObj?.ToString() : "";
-
-            var shareFile = JsonConvert.SerializeObject(new
-            {
-                type = "share_file",
-                status = "queued",
-                fileName = pending.PostAction.TryGetValue("fileName", out var fn) ? fn?.ToString() : "",
-                itemId = pending.PostAction.TryGetValue("itemId", out var iid) ? iid?.ToString() : "",
-                driveId = pending.PostAction.TryGetValue("driveId", out var did) ? did?.ToString() : "",
-                transferId,
-            }) + "\n";
-            yield return shareFile;
-
-            // For a single-file share the confirm itself carries the name, so hand the host a
-            // precise success line it can show directly.
-            if (pending.PostAction.TryGetValue("totalFiles", out var tfObj) && (tfObj as int? ?? 1) <= 1)
-            {
-                // This line is reached only when a totalFiles key is present. Only a boxed int is
-                // read as the count. A null value, or a number stored as another type such as a
-                // boxed long, is read as 1 and shows the single-file line; an int of 2 or more
-                // suppresses it. The stream still goes on to the follow-up turn afterwards.
-                var fn2 = pending.PostAction.TryGetValue("fileName", out var fnObj) ? fnObj?.ToString() : "file";
-                yield return JsonConvert.SerializeObject(new
-                {
-                    type = "assistant_token",
-                    text = $"Copied and shared **{fn2}** to your email!"
-                }) + "\n";
-            }
-        }
-
-        // Structured backup line for the desktop host (mirrors share_file style).
-        // Emitted before the model follow-up so the UI can mark backup completion before the
-        // user reads the chat summary.
-        if (pending.PostAction != null
-            && pending.PostAction.TryGetValue("kind", out var backupKind)
-            && backupKind?.ToString() == "backup")
-        {
-            // The status is always "completed" on this line and is not derived from the action
-            // result. Missing keys give empty strings.
-            yield return JsonConvert.SerializeObject(new
-            {
-                type = "backup",
-                status = "completed",
-                fileName = pending.PostAction.TryGetValue("fileName", out var bfn) ? bfn?.ToString() : "",
-                backupItemId = pending.PostAction.TryGetValue("backupItemId", out var bid) ? bid?.ToString() : "",
-                backupDriveId = pending.PostAction.TryGetValue("backupDriveId", out var bdr) ? bdr?.ToString() : "",
-                backupFolderName = pending.PostAction.TryGetValue("backupFolderName", out var bfdn) ? bfdn?.ToString() : "",
-                backupFolderWebUrl = pending.PostAction.TryGetValue("backupFolderWebUrl", out var bfw) ? bfw?.ToString() : ""
-            }) + "\n";
-        }
-
-        // Local sync outcome (mirrors share_file / backup lines).
-        if (pending.PostAction != null
-            && pending.PostAction.TryGetValue("kind", out var syncKind)
-            && syncKind?.ToString() == "local_sync")
-        {
-            // Only an exact, case-sensitive "sync_completed" string from the action counts as
-            // completed. Any other result, including null, is reported as skipped.
-            var isCompleted = string.Equals(result?.ToString(), "sync_completed", StringComparison.Ordinal);
-            yield return JsonConvert.SerializeObject(new
-            {
-                type = "sync",
-                status = isCompleted ? "completed" : "skipped",
-                reason = pending.PostAction.TryGetValue("reason", out var sr) ? sr?.ToString() : ""
-            }) + "\n";
-        }
-
-        var conversationId = Guid.NewGuid().ToString("N");
-        // A string toolResult is unwrapped to that string. Any other toolResult token is sent as
-        // compact JSON, and without a toolResult the whole result is used. resultForHost is
-        // serialized again at the end, so a toolResult of "ok" reaches the host as "\"ok\"".
-        object resultForHost = result;
-        if (result is JObject jo && jo["toolResult"] is JValue toolResultField && toolResultField.Value is string toolResultStr)
-            resultForHost = toolResultStr;
-        else if (result is JObject jo2 && jo2["toolResult"] is { } incomplete)
-            resultForHost = incomplete.ToString(Formatting.None);
-
-        // Append a synthetic user turn so the model eases back into conversation after a tool result.
-        var cleanMessagesPost = new JArray();
-
-        // Each known kind maps to a fixed follow-up text, and every other kind gets the default
-        // text. The text is sent under the user role as the only message of the new conversation.
-        string followUpPrompt;
-        switch (pending.Kind)
-        {
-            case "archive_items":
-                followUpPrompt = "I archived those items into a new subfolder in your OneDrive! You can say 'Restore the archived files' later, or run another sort/archive on a different folder.";
-                break;
-            case "ready_delete":
-                followUpPrompt = "I already queued those items and they are moved to your SharePoint Recycle Bin! Let me know if you spot any missing items or need to restore anything.";
-                break;
-            case "ready_restore_recycle_item":
-                followUpPrompt = "I restored that item from your SharePoint Recycle Bin! It is back in its original folder with all its sharing settings intact — let me know if you need anything else.";
-                break;
-            case "ready_archive_old_files":
-                followUpPrompt = "I moved those files into a new timestamped archive folder! You can say 'Undo the last move' or 'Show my new Archive folder' now, or run another search on a different folder.";
-                break;
-            case "ready_restore_file_version":
-                followUpPrompt = "I rolled the file back to the version you chose! The current state is a new version now, and the older one is preserved in the file's version history — nothing was lost either way.";
-                break;
-            default:
-                followUpPrompt = "I already queued those texts and they are moved as I asked you to! Let me know if you spot any missing items.";
-                break;
-        }
-
-        // Re-open the host conversation loop with a follow-up user message.
-        cleanMessagesPost.Add(new JObject { ["role"] = "user", ["content"] = followUpPrompt });
-
-        // This uses the same three-event shape as RunCommandAsync: a deferred header, one paced
-        // chat chunk, then a done event carrying the payload. Token usage is reported as zero.
-        yield return JsonConvert.SerializeObject(new { type = "deferred", conversationId, outcome = "resolved", model = _opts.DisplayModel }) + "\n";
-        yield return ReplyPacing.ToChatChunk("I’ve finished the selected action. Now I’m summarizing the result and updating the next safe steps.", estimatedTotalTokens: 80);
-        yield return JsonConvert.SerializeObject(new { type = "done", fullText = "", deferred = true, conversationId, deferredPayloadJson = cleanMessagesPost.ToString(Formatting.None), deferredToolResult = JsonConvert.SerializeObject(resultForHost), usage = new { total_tokens = 0 }, model = _opts.DisplayModel }) + "\n";
     }
 }

@@ -75,4 +75,4 @@ public record MetadataFieldDto(
     List<string>? Choices,
     object? CurrentValue);
 
-public record PersonDto(string Id, string DisplayName, string Email, string UserPrincipalName);
+public record PersonDto(string Id, string DisplayName, string Email, string UserPrincipalName, string? JobTitle = null);

@@ -17,7 +17,7 @@ namespace Elsatra.Services;
 /// </summary>
 public class GraphSearchProvider : ISearchProvider
 {
-    private const string SearchQueryUrl = "https://graph.microsoft.com/v1.0/search/query";
+    private static readonly string SearchQueryUrl = GraphService.GraphBase + "/search/query";
     private const int MaxResults = 50;
 
     private readonly AuthManager _authManager;

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using Elsatra.Explorer.Console;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

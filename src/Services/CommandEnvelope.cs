@@ -1,0 +1,47 @@
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Elsatra.Services;
+
+/// <summary>Prepares the prompt text that RunCommandAsync sends to the model.</summary>
+public static class AzurePromptGuard
+{
+    /// <summary>The system prompt, followed by the per-request block when there is one.</summary>
+    public static string PromptSafeForModelSystem(string text, string? extra = null)
+        => string.IsNullOrEmpty(extra) ? text ?? string.Empty : (text ?? string.Empty) + "\n\n" + extra;
+
+    /// <summary>A user turn; a delete the user did not ask for in so many words is marked for confirmation.</summary>
+    public static string PromptSafeForModelUser(string text, bool explicitDeleteIntent)
+        => explicitDeleteIntent ? text ?? string.Empty : (text ?? string.Empty) + "\n\n(Ask before deleting anything.)";
+
+    /// <summary>Collapses whitespace so the policy patterns see one plain line.</summary>
+    public static string NormalizeForPolicyScan(string? text)
+        => Regex.Replace(text ?? string.Empty, @"\s+", " ").Trim();
+}
+
+/// <summary>The planner envelope of a standard (unscoped) command request.</summary>
+public static class Obfuscation
+{
+    public static void AttachStandardPlannerEnvelope(JObject payload)
+        => payload["planner"] = new JObject { ["mode"] = "standard" };
+}
+
+/// <summary>The planner of a scoped-model command request.</summary>
+public static class ClientIdentity
+{
+    /// <summary>The tools the planner may use; without an explicit destructive intent the delete tools are left out.</summary>
+    public static JToken BuildAutonomousPlanner(JArray tools, bool explicitDestructiveIntent) => new JObject
+    {
+        ["mode"] = "autonomous",
+        ["tools"] = new JArray(tools.Where(t => explicitDestructiveIntent
+            || !(t["function"]?["name"]?.ToString() ?? string.Empty).StartsWith("Delete", StringComparison.Ordinal)))
+    };
+}
+
+/// <summary>Shapes a reply text as one NDJSON chat chunk.</summary>
+public static class ReplyPacing
+{
+    public static string ToChatChunk(string text, int estimatedTotalTokens)
+        => JsonConvert.SerializeObject(new { type = "chat_chunk", text, estimatedTotalTokens }) + "\n";
+}

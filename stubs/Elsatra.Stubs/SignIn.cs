@@ -1,0 +1,8 @@
+namespace Elsatra.Stubs;
+
+public static class SignIn
+{
+    public static void Map(WebApplication app, Tenant tenant)
+    {
+    }
+}

@@ -1,0 +1,120 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Elsatra.Tests;
+
+/// <summary>
+/// Starts the repository's start.sh (the stand-in server, then the program pointed at it) once for
+/// the whole test run, in a home folder of its own, and talks to the program over HTTP.
+/// </summary>
+public sealed class ElsatraHost : IAsyncLifetime
+{
+    public static readonly string Root = FindRoot();
+    public readonly string RunDir = Path.Combine(Path.GetTempPath(), "elsatra-tests-" + Guid.NewGuid().ToString("N")[..8]);
+    public readonly HttpClient Http = new() { BaseAddress = new Uri("http://localhost:5050"), Timeout = TimeSpan.FromSeconds(60) };
+    private Process? _process;
+
+    public string Home => Path.Combine(RunDir, "home");
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(Home);
+        await StartAsync();
+    }
+
+    public async Task StartAsync(params string[] args)
+    {
+        var psi = new ProcessStartInfo("bash", new[] { Path.Combine(Root, "start.sh") }.Concat(args))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Root,
+        };
+        psi.Environment["HOME"] = Home;
+        psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
+        psi.Environment["ELSATRA_RUN_DIR"] = RunDir;
+        psi.Environment["ELSATRA_NO_BUILD"] = "1";
+        psi.Environment.Remove("SUDO_USER");
+        _process = Process.Start(psi)!;
+        _process.OutputDataReceived += (_, e) => Log(e.Data);
+        _process.ErrorDataReceived += (_, e) => Log(e.Data);
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        for (int i = 0; i < 240; i++)
+        {
+            try
+            {
+                if ((await Http.GetAsync("/api/auth/status")).IsSuccessStatusCode) return;
+            }
+            catch (HttpRequestException) { }
+            if (_process.HasExited) throw new InvalidOperationException("start.sh exited: " + File.ReadAllText(LogPath));
+            await Task.Delay(250);
+        }
+        throw new TimeoutException("Elsatra did not start: " + File.ReadAllText(LogPath));
+    }
+
+    public async Task StopAsync()
+    {
+        if (_process is { HasExited: false })
+        {
+            Process.Start("pkill", new[] { "-TERM", "-P", _process.Id.ToString() })!.WaitForExit();
+            _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+        }
+        for (int i = 0; i < 40; i++)
+        {
+            try { await Http.GetAsync("/api/auth/status"); await Task.Delay(250); }
+            catch (HttpRequestException) { return; }
+        }
+    }
+
+    public async Task DisposeAsync() => await StopAsync();
+
+    private string LogPath => Path.Combine(RunDir, "host.log");
+
+    private void Log(string? line)
+    {
+        if (line == null) return;
+        lock (this) File.AppendAllText(LogPath, line + "\n");
+    }
+
+    public async Task<JToken> GetJsonAsync(string path)
+    {
+        var resp = await Http.GetAsync(path);
+        string text = await resp.Content.ReadAsStringAsync();
+        Assert.True(resp.IsSuccessStatusCode, $"GET {path} -> {(int)resp.StatusCode}: {text}");
+        return JToken.Parse(text);
+    }
+
+    public async Task<(int Status, JToken Body)> SendJsonAsync(HttpMethod method, string path, object? body = null)
+    {
+        var req = new HttpRequestMessage(method, path);
+        if (body != null)
+            req.Content = body is string s ? new StringContent(s) : JsonContent.Create(body);
+        var resp = await Http.SendAsync(req);
+        string text = await resp.Content.ReadAsStringAsync();
+        return ((int)resp.StatusCode, text.Length == 0 ? JValue.CreateNull() : ParseOrString(text));
+    }
+
+    private static JToken ParseOrString(string text)
+    {
+        try { return JToken.Parse(text); }
+        catch (Newtonsoft.Json.JsonException) { return new JValue(text); }
+    }
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "start.sh")))
+            dir = dir.Parent;
+        return dir?.FullName ?? throw new InvalidOperationException("start.sh not found above " + AppContext.BaseDirectory);
+    }
+}
+
+/// <summary>Every test class shares the one running program (only one instance may run at a time).</summary>
+[CollectionDefinition("Elsatra")]
+public sealed class ElsatraCollection : ICollectionFixture<ElsatraHost>
+{
+}
