@@ -13,7 +13,8 @@ public sealed class ElsatraHost : IAsyncLifetime
 {
     public static readonly string Root = FindRoot();
     public readonly string RunDir = Path.Combine(Path.GetTempPath(), "elsatra-tests-" + Guid.NewGuid().ToString("N")[..8]);
-    public readonly HttpClient Http = new() { BaseAddress = new Uri("http://localhost:5050"), Timeout = TimeSpan.FromSeconds(60) };
+    public static readonly string Url = "http://localhost:" + (Environment.GetEnvironmentVariable("ELSATRA_TEST_PORT") ?? "5050");
+    public readonly HttpClient Http = new() { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
     private Process? _process;
 
     public string Home => Path.Combine(RunDir, "home");
@@ -36,6 +37,7 @@ public sealed class ElsatraHost : IAsyncLifetime
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.Environment["ELSATRA_RUN_DIR"] = RunDir;
         psi.Environment["ELSATRA_NO_BUILD"] = "1";
+        psi.Environment["Kestrel__Url"] = Url;
         psi.Environment.Remove("SUDO_USER");
         _process = Process.Start(psi)!;
         _process.OutputDataReceived += (_, e) => Log(e.Data);
