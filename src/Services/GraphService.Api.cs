@@ -1,3 +1,5 @@
+using System.Net.Http.Headers;
+using System.Text;
 using Elsatra.Models;
 using Newtonsoft.Json.Linq;
 
@@ -28,41 +30,84 @@ public partial class GraphService
         return string.IsNullOrWhiteSpace(url) ? "https://graph.microsoft.com/v1.0" : url.TrimEnd('/');
     }
 
-    private Task<JObject> GetJsonAsync(string path) => throw new NotImplementedException();
-    private void WritePersonDiag(string message) { }
+    /// <summary>
+    /// A node id of the explorer: "onedrive", "site:{siteId}", "library:{driveId}",
+    /// "folder:{driveId}~{itemId}" or "file:{driveId}~{itemId}".
+    /// </summary>
+    internal readonly record struct NodeRef(string Kind, string DriveId, string ItemId, string SiteId)
+    {
+        /// <summary>The Graph path of the drive item behind the node.</summary>
+        public string ItemPath => Kind switch
+        {
+            "onedrive" => "/me/drive/root",
+            "library" => $"/drives/{DriveId}/root",
+            "folder" or "file" => $"/drives/{DriveId}/items/{ItemId}",
+            _ => throw new ArgumentException($"'{Kind}:{SiteId}' is a site, not a drive item."),
+        };
+    }
+
+    internal static NodeRef ParseNodeId(string id)
+    {
+        if (id == "onedrive")
+            return new NodeRef("onedrive", string.Empty, "root", string.Empty);
+        int colon = (id ?? string.Empty).IndexOf(':');
+        string kind = colon > 0 ? id![..colon] : string.Empty;
+        string rest = colon > 0 ? id![(colon + 1)..] : string.Empty;
+        if (rest.Length > 0)
+        {
+            if (kind == "site")
+                return new NodeRef(kind, string.Empty, string.Empty, rest);
+            if (kind == "library" && !rest.Contains('~'))
+                return new NodeRef(kind, rest, "root", string.Empty);
+            int sep = rest.IndexOf('~');
+            if ((kind == "folder" || kind == "file") && sep > 0 && sep < rest.Length - 1)
+                return new NodeRef(kind, rest[..sep], rest[(sep + 1)..], string.Empty);
+        }
+        throw new ArgumentException($"Unknown node id '{id}'.");
+    }
+
+    /// <summary>
+    /// Sends one Graph request with the active account's token, or the given account's. A
+    /// non-success answer becomes a GraphApiException.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent? content = null,
+        string? accountId = null, CancellationToken ct = default)
+    {
+        string token = accountId == null
+            ? await _authManager.GetAccessTokenAsync()
+            : await _authManager.GetAccessTokenForAccountAsync(accountId);
+        using var request = new HttpRequestMessage(method, path.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? path : GraphBase + path)
+        {
+            Content = content,
+        };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+        if (response.IsSuccessStatusCode)
+            return response;
+        string body = await response.Content.ReadAsStringAsync(ct);
+        response.Dispose();
+        throw new GraphApiException(response.StatusCode, body);
+    }
+
+    private async Task<JObject> SendJsonAsync(HttpMethod method, string path, JObject? body = null, string? accountId = null)
+    {
+        using var response = await SendAsync(method, path,
+            body == null ? null : new StringContent(body.ToString(), Encoding.UTF8, "application/json"), accountId);
+        string text = await response.Content.ReadAsStringAsync();
+        return text.Length == 0 ? new JObject() : JObject.Parse(text);
+    }
+
+    private Task<JObject> GetJsonAsync(string path) => SendJsonAsync(HttpMethod.Get, path);
+
+    /// <summary>Person-field resolution notes, kept in the log.</summary>
+    private void WritePersonDiag(string message) => System.Diagnostics.Debug.WriteLine("[person] " + message);
 
     public Task<List<TrailNodeDto>> BuildFolderTrailAsync(string nodeId) => throw new NotImplementedException();
     public Task<List<NodeDto>> GetRootNodesForApiAsync() => throw new NotImplementedException();
     public Task<List<NodeDto>> GetChildrenForApiAsync(string id) => throw new NotImplementedException();
     public Task<HttpResponseMessage> OpenContentResponseForApiAsync(string id) => throw new NotImplementedException();
     public Task<string> GetPreviewUrlAsync(string id) => throw new NotImplementedException();
-    public Task UploadFileForApiAsync(string targetId, string name, Stream content, long? length, string contentType) => throw new NotImplementedException();
     public Task<List<FileVersionDto>> GetFileVersionsForApiAsync(string id) => throw new NotImplementedException();
-    public Task RestoreFileVersionForApiAsync(string id, string versionId) => throw new NotImplementedException();
-    public Task<string> CreateFolderForApiAsync(string parentId, string name) => throw new NotImplementedException();
-    public Task CreateFileForApiAsync(string parentId, string name) => throw new NotImplementedException();
-    public Task<PasteResult> MoveItemAsync(string id, string destParentId, string? conflictBehavior = null) => throw new NotImplementedException();
-    public Task<PasteResult> CopyItemAsync(string id, string destParentId, string name, string? conflictBehavior = null) => throw new NotImplementedException();
-    public Task<PasteStatus> GetPasteStatusAsync(string operationId) => throw new NotImplementedException();
-    public Task<(string Name, long Size, bool IsFolder)> GetItemMetaForAccountAsync(string accountId, string id) => throw new NotImplementedException();
-    public Task<bool> DestNameExistsAsync(string? accountId, string destParentId, string name) => throw new NotImplementedException();
-    public Task CrossTenantCopyFileAsync(string srcAccountId, string srcId, string? destAccountId, string destParentId, string name, long size,
-        string conflictBehavior, Action<long> progress, CancellationToken ct) => throw new NotImplementedException();
-    public Task RenameItemAsync(string id, string name) => throw new NotImplementedException();
-    public Task DeleteItemForApiAsync(string id) => throw new NotImplementedException();
     public Task<(byte[] Bytes, string ContentType)?> GetUserPhotoAsync(string id) => throw new NotImplementedException();
     public Task<List<PersonDto>> SearchUsersAsync(string q) => throw new NotImplementedException();
-    public Task<List<MetadataFieldDto>> GetMetadataForApiAsync(string id) => throw new NotImplementedException();
-    public Task UpdateMetadataForApiAsync(string id, JObject body) => throw new NotImplementedException();
-    public Task<string> GetMyDisplayNameAsync() => throw new NotImplementedException();
-    public Task<string> GetItemNameAsync(string id) => throw new NotImplementedException();
-    public Task<List<TeamsTargetDto>> SearchTeamsTargetsAsync(string q, int top, bool includeChannels) => throw new NotImplementedException();
-    public Task<string> ReadFileContentAsync(string fileId) => throw new NotImplementedException();
-    public Task<(string Source, string Path)> DescribeFolderAsync(string folderId) => throw new NotImplementedException();
-    public Task<List<PersonDto>> SearchPeopleAsync(string name, int top, bool includeDirectory) => throw new NotImplementedException();
-    public Task<string> EnumerateFolderAsync(string folderId, int limit) => throw new NotImplementedException();
-    public Task<string> GetUpcomingMeetingsAsync() => throw new NotImplementedException();
-    public Task<(string WebUrl, string ItemId, string NodeId)> CreateFileWithContentAsync(string parentId, string name, byte[] content, string contentType) => throw new NotImplementedException();
-    public Task<(string WebUrl, string ItemId)> UpdateFileContentAsync(string id, byte[] content, string contentType) => throw new NotImplementedException();
-    public Task<(string Root, string Display, List<(string Id, string Name, string Path)> Folders)> FindFoldersInAccountAsync(string accountId, string hint) => throw new NotImplementedException();
 }

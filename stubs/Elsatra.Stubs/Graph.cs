@@ -108,17 +108,13 @@ public static partial class Graph
             o["folder"] = new JObject { ["childCount"] = t.Children(d, i).Count() };
         else
             o["file"] = new JObject { ["mimeType"] = MimeType(i.Name) };
-        if (d.SiteId != null)
+        o["sharepointIds"] = new JObject
         {
-            var site = t.Sites.First(s => s.Id == d.SiteId);
-            o["sharepointIds"] = new JObject
-            {
-                ["siteId"] = site.Id,
-                ["siteUrl"] = site.WebUrl,
-                ["listId"] = d.ListId,
-                ["listItemId"] = i.ParentId == null ? null : (d.Items.Keys.ToList().IndexOf(i.Id) + 1).ToString(),
-            };
-        }
+            ["siteId"] = d.SiteId ?? "personal-" + d.Id,
+            ["siteUrl"] = t.SiteUrlOf(d),
+            ["listId"] = d.ListId,
+            ["listItemId"] = i.ParentId == null ? null : (d.Items.Keys.ToList().IndexOf(i.Id) + 1).ToString(),
+        };
         return o;
     }
 }

@@ -29,7 +29,6 @@ public sealed class Site
     public string WebUrl = "";
     public List<string> Members = new();
     public List<string> DriveIds = new();
-    public List<RecycleEntry> RecycleBin = new();
 }
 
 public sealed class Drive
@@ -99,6 +98,9 @@ public sealed class Tenant
     public List<Team> Teams = new();
     public JArray Events = new();
     public string DataDir = "";
+
+    /// <summary>Recycle bins, keyed by the site URL (a personal drive is a site of its own).</summary>
+    public Dictionary<string, List<RecycleEntry>> RecycleBins = new();
 
     public static Tenant Load(string dataDir, string origin)
     {
@@ -210,6 +212,10 @@ public sealed class Tenant
 
     public IEnumerable<Item> Children(Drive d, Item parent) =>
         d.Items.Values.Where(i => i.ParentId == parent.Id).OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The SharePoint site URL behind a drive: its site's, or the personal site of a OneDrive.</summary>
+    public string SiteUrlOf(Drive d) =>
+        d.SiteId != null ? Sites.First(s => s.Id == d.SiteId).WebUrl : d.WebUrl[..d.WebUrl.LastIndexOf('/')];
 
     public string PathOf(Drive d, Item item)
     {

@@ -82,6 +82,45 @@ public sealed class ElsatraHost : IAsyncLifetime
         lock (this) File.AppendAllText(LogPath, line + "\n");
     }
 
+    public const string Adele = "adele@contoso.example";
+    public const string Pat = "pat@fabrikam.example";
+
+    /// <summary>
+    /// Makes the given test user the active account: switches to it when it is signed in already,
+    /// else has the sign-in stand-in sign that user in next and adds the account.
+    /// </summary>
+    public async Task SignInAsAsync(string email = Adele)
+    {
+        var accounts = (JArray)await GetJsonAsync("/api/auth/accounts");
+        var known = accounts.FirstOrDefault(a => (string?)a["email"] == email);
+        if (known != null)
+        {
+            if (!(bool)known["active"]!)
+                Assert.Equal(200, (await SendJsonAsync(HttpMethod.Post, "/api/auth/switch", new { accountId = (string)known["id"]! })).Status);
+            return;
+        }
+        await StubAsync(HttpMethod.Post, "/_stub/signin/next", new { login = email });
+        var (status, body) = await SendJsonAsync(HttpMethod.Post, accounts.Count == 0 ? "/api/auth/login" : "/api/auth/accounts/add");
+        Assert.True(status == 200 && (string?)body["email"] == email, $"sign-in as {email}: {status} {body}");
+    }
+
+    /// <summary>A call straight to the stand-in server (its test controls under /_stub).</summary>
+    public async Task<JToken> StubAsync(HttpMethod method, string path, object? body = null)
+    {
+        using var http = new HttpClient(new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
+        });
+        var req = new HttpRequestMessage(method, StubUrl + path);
+        if (body != null) req.Content = JsonContent.Create(body);
+        var resp = await http.SendAsync(req);
+        string text = await resp.Content.ReadAsStringAsync();
+        Assert.True(resp.IsSuccessStatusCode, $"{method} {path} -> {(int)resp.StatusCode}: {text}");
+        return text.Length == 0 ? JValue.CreateNull() : JToken.Parse(text);
+    }
+
+    public static readonly string StubUrl = Environment.GetEnvironmentVariable("ELSATRA_STUB_URL") ?? "https://localhost:7443";
+
     public async Task<JToken> GetJsonAsync(string path)
     {
         var resp = await Http.GetAsync(path);
