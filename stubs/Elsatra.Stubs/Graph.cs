@@ -1,6 +1,7 @@
 // Replacement for Microsoft Graph v1.0 (the endpoints Elsatra calls only), over the in-memory
-// tenant, for the user whom the bearer token names. Its routes are split over Graph*.cs; this
-// file holds what they share: the item JSON, the lookups and the error shape.
+// tenant, for the user whom the bearer token names. Its routes are split over Graph*.cs (reading;
+// writing; deleting; people, calendar and teams); this file holds what they share: the item
+// JSON, the lookups and the error shape.
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 
@@ -15,11 +16,13 @@ public static partial class Graph
         MapRead(app, tenant);
         MapWrite(app, tenant);
         MapWorkspace(app, tenant);
+        MapRecycle(app, tenant);
     }
 
     static partial void MapRead(WebApplication app, Tenant tenant);
     static partial void MapWrite(WebApplication app, Tenant tenant);
     static partial void MapWorkspace(WebApplication app, Tenant tenant);
+    static partial void MapRecycle(WebApplication app, Tenant tenant);
 
     public static IResult Json(JToken body, int status = 200) =>
         Results.Content(body.ToString(Newtonsoft.Json.Formatting.None), "application/json", null, status);
