@@ -18,6 +18,7 @@ for _ in $(seq 1 100); do curl -s --cacert "$run/ca-bundle.pem" -o /dev/null "$s
 export SSL_CERT_FILE="$run/ca-bundle.pem"
 export PATH="$root/stubs/bin:$PATH"
 export ELSATRA_SHELL_LOG="${ELSATRA_SHELL_LOG:-$run/opened.log}"
+export ELSATRA_SEARCH_INDEX_OFF="${ELSATRA_SEARCH_INDEX_OFF:-$run/search-index-off}"
 export Auth__Authority="${Auth__Authority:-$stub/organizations}"
 export Graph__BaseUrl="${Graph__BaseUrl:-$stub/v1.0}"
 export PortalApi__BaseUrl="${PortalApi__BaseUrl:-$stub/portal}"

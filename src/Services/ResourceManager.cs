@@ -6,9 +6,29 @@ public static class ResourceManager
     public static string DataDirectory { get; } =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Elsatra");
 
+    /// <summary>The data files this program keeps; earlier builds wrote them beside the executable.</summary>
+    private static readonly string[] DataFilePatterns = { "favorites-*.json" };
+
     public static void EnsureDataDirectory() => Directory.CreateDirectory(DataDirectory);
 
     public static void MigrateLegacyDataFiles()
     {
+        var legacyDir = AppContext.BaseDirectory;
+        if (Path.GetFullPath(legacyDir).TrimEnd(Path.DirectorySeparatorChar)
+            == Path.GetFullPath(DataDirectory).TrimEnd(Path.DirectorySeparatorChar))
+            return;
+
+        foreach (var pattern in DataFilePatterns)
+        {
+            foreach (var source in Directory.EnumerateFiles(legacyDir, pattern))
+            {
+                var dest = Path.Combine(DataDirectory, Path.GetFileName(source));
+                // A file already in the data directory is newer than the legacy one: keep it.
+                if (File.Exists(dest)) continue;
+                try { File.Move(source, dest); }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+        }
     }
 }

@@ -14,6 +14,8 @@ public sealed class ElsatraHost : IAsyncLifetime
     public static readonly string Root = FindRoot();
     public readonly string RunDir = Path.Combine(Path.GetTempPath(), "elsatra-tests-" + Guid.NewGuid().ToString("N")[..8]);
     public static readonly string Url = "http://localhost:" + (Environment.GetEnvironmentVariable("ELSATRA_TEST_PORT") ?? "5050");
+    /// <summary>The X display the program is given; the clipboard tests run their own Xvfb on it.</summary>
+    public static readonly string Display = ":" + (Environment.GetEnvironmentVariable("ELSATRA_TEST_PORT") ?? "5050");
     public readonly HttpClient Http = new() { BaseAddress = new Uri(Url), Timeout = TimeSpan.FromSeconds(60) };
     private Process? _process;
 
@@ -38,6 +40,7 @@ public sealed class ElsatraHost : IAsyncLifetime
         psi.Environment["ELSATRA_RUN_DIR"] = RunDir;
         psi.Environment["ELSATRA_NO_BUILD"] = "1";
         psi.Environment["Kestrel__Url"] = Url;
+        psi.Environment["DISPLAY"] = Display;
         psi.Environment.Remove("SUDO_USER");
         _process = Process.Start(psi)!;
         _process.OutputDataReceived += (_, e) => Log(e.Data);
