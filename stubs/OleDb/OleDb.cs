@@ -2,6 +2,8 @@
 // which exists on Windows only. It holds only the members LocalWindowsSearchProvider calls, and runs
 // the Windows Search SQL it is given over the files under the query's SCOPE='file:...' folder.
 // The index service counts as stopped (Open fails) while the file named by ELSATRA_SEARCH_INDEX_OFF exists.
+using System.IO.Enumeration;
+
 namespace System.Data.OleDb;
 
 public class OleDbException : Exception
@@ -277,11 +279,13 @@ internal static class SearchIndex
             var root = new DirectoryInfo(url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? url[5..] : url);
             if (!root.Exists) continue;
             var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
-            foreach (var info in root.EnumerateFileSystemInfos("*", options))
+            var walk = new FileSystemEnumerable<IndexItem>(root.FullName,
+                (ref FileSystemEntry e) => new IndexItem(e.ToFileSystemInfo()), options)
             {
-                var item = new IndexItem(info);
+                ShouldRecursePredicate = (ref FileSystemEntry e) => !ExcludesSubtree(q.Where, e.ToFullPath()),
+            };
+            foreach (var item in walk)
                 if (q.Where == null || Eval(q.Where, item)) items.Add(item);
-            }
         }
 
         IEnumerable<IndexItem> rows = items;
@@ -300,6 +304,19 @@ internal static class SearchIndex
         // TOP applies after ORDER BY.
         return (q.Top is int top ? rows.Take(top) : rows).ToList();
     }
+
+    /// <summary>
+    /// True when a top-level "AND ItemPathDisplay NOT LIKE '%...%'" drops this folder: every path below
+    /// contains the folder's path, so it is dropped too and the walk need not go in (dot-folders).
+    /// </summary>
+    private static bool ExcludesSubtree(SqlNode? node, string folder) => node switch
+    {
+        AndNode a => ExcludesSubtree(a.Left, folder) || ExcludesSubtree(a.Right, folder),
+        NotNode { Inner: LikeNode l } when l.Column.Equals("System.ItemPathDisplay", StringComparison.OrdinalIgnoreCase)
+            && l.Pattern.Length > 1 && l.Pattern.StartsWith('%') && l.Pattern.EndsWith('%')
+            => Like(folder.Replace('/', '\\'), l.Pattern),
+        _ => false,
+    };
 
     private static void CollectScopes(SqlNode? node, List<string> scopes)
     {
