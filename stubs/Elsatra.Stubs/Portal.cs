@@ -1,8 +1,31 @@
+// Stand-in for the vendor portal, under /portal (PortalApi:BaseUrl): its licence server always
+// refuses, and its telemetry endpoint accepts events and logs them.
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json.Linq;
+
 namespace Elsatra.Stubs;
 
 public static class Portal
 {
+    public const string Prefix = "/portal";
+
     public static void Map(WebApplication app, Tenant tenant)
     {
+        app.MapGet(Prefix + "/api/license/status", (HttpRequest req) =>
+        {
+            User? user;
+            lock (tenant) user = tenant.UserFromRequest(req);
+            return user == null
+                ? Graph.Json(new JObject { ["licensed"] = false, ["reason"] = "Not signed in." }, 401)
+                : Graph.Json(new JObject { ["licensed"] = false, ["reason"] = $"No seat is assigned to {user.Mail}." }, 403);
+        });
+
+        app.MapPost(Prefix + "/api/telemetry/log-event", async (HttpRequest req) =>
+        {
+            var body = await Graph.BodyAsync(req);
+            foreach (var e in body["events"] ?? new JArray())
+                app.Logger.LogWarning("telemetry {Type} from {Email}: {Message}", (string?)e["type"], (string?)body["email"], (string?)e["message"]);
+            return Results.Ok(new { accepted = (body["events"] as JArray)?.Count ?? 0 });
+        });
     }
 }
