@@ -85,7 +85,9 @@ public static class SignIn
                 else
                     return Error("unsupported_grant_type", $"Grant type '{grantType}' is not supported.");
             }
-            string scope = form["scope"].ToString();
+            // The granted scopes are the resource's; sign-in scopes (openid, profile, offline_access) are not.
+            string scope = string.Join(' ', form["scope"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                .Where(s => s is not ("openid" or "profile" or "offline_access")));
             return Graph.Json(Issue(tenant, user!, clientId, scope));
         });
     }
