@@ -15,9 +15,8 @@ public static class Portal
         {
             User? user;
             lock (tenant) user = tenant.UserFromRequest(req);
-            return user == null
-                ? Graph.Json(new JObject { ["licensed"] = false, ["reason"] = "Not signed in." }, 401)
-                : Graph.Json(new JObject { ["licensed"] = false, ["reason"] = $"No seat is assigned to {user.Mail}." }, 403);
+            string reason = user == null ? "No user named by the token." : $"No seat is assigned to {user.Mail}.";
+            return Graph.Json(new JObject { ["licensed"] = false, ["reason"] = reason }, 403);
         });
 
         app.MapPost(Prefix + "/api/telemetry/log-event", async (HttpRequest req) =>
