@@ -107,6 +107,9 @@ public static partial class Graph
             o["root"] = new JObject();
             o["parentReference"] = new JObject { ["driveId"] = d.Id, ["driveType"] = d.DriveType };
         }
+        // The site that holds a library (the id of the site resource).
+        if (d.SiteId != null)
+            ((JObject)o["parentReference"]!)["siteId"] = d.SiteId;
         if (i.IsFolder)
             o["folder"] = new JObject { ["childCount"] = t.Children(d, i).Count() };
         else

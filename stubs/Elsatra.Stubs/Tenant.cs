@@ -137,6 +137,7 @@ public sealed class Tenant
             }
             t.Sites.Add(s);
         }
+        t.LoadEarlierVersions(doc["versions"]);
         foreach (var x in doc["teams"] ?? new JArray())
             t.Teams.Add(new Team
             {
@@ -162,6 +163,27 @@ public sealed class Tenant
         Drives[driveId] = d;
         var dir = Path.Combine(DataDir, "drives", driveId);
         if (Directory.Exists(dir)) LoadFolder(d, d.Root, dir, "", ownerId ?? "");
+    }
+
+    /// <summary>
+    /// Earlier versions of some files ("versions" in tenants.json), a day apart before the current
+    /// one; the versions are then numbered 1.0, 2.0, ... oldest first.
+    /// </summary>
+    private void LoadEarlierVersions(JToken? spec)
+    {
+        foreach (var x in spec ?? new JArray())
+        {
+            var d = Drives[(string)x["drive"]!];
+            var item = d.Items.Values.First(i => PathOf(d, i) == (string)x["path"]!);
+            var earlier = x["earlier"]!.ToList();
+            item.Versions.InsertRange(0, earlier.Select((v, n) => new ItemVersion
+            {
+                Content = Encoding.UTF8.GetBytes((string)v["text"]!), ModifiedBy = (string)v["by"]!,
+                Modified = item.Modified.AddDays(n - earlier.Count),
+            }));
+            for (int n = 0; n < item.Versions.Count; n++)
+                item.Versions[n].Id = $"{n + 1}.0";
+        }
     }
 
     private void LoadFolder(Drive d, Item parent, string dir, string rel, string owner)
