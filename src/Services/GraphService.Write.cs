@@ -223,18 +223,8 @@ public partial class GraphService
     {
         if (length == null)
         {
-            // Without a length the size decides the way: a small body is held, a large one spooled
-            // to a temporary file so the session knows its total.
-            var head = new MemoryStream();
-            await CopyUpToAsync(content, head, SimpleUploadLimit + 1, ct);
-            head.Position = 0;
-            if (head.Length <= SimpleUploadLimit)
-            {
-                await UploadAsync(parentPath, name, head, head.Length, contentType, conflictBehavior, accountId, progress, ct);
-                return;
-            }
+            // A session needs the total up front: a body of unknown length is spooled to a temporary file first.
             await using var spool = new FileStream(Path.GetTempFileName(), FileMode.Open, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose);
-            await head.CopyToAsync(spool, ct);
             await content.CopyToAsync(spool, ct);
             spool.Position = 0;
             await UploadAsync(parentPath, name, spool, spool.Length, contentType, conflictBehavior, accountId, progress, ct);
@@ -271,10 +261,7 @@ public partial class GraphService
                 n += read;
             }
             if (n == 0)
-            {
-                await _http.DeleteAsync(uploadUrl, CancellationToken.None);
                 throw new IOException($"The upload of '{name}' ended after {sent} of {total} bytes.");
-            }
             // The upload URL is pre-authenticated: no token goes with the chunks.
             using var chunk = new HttpRequestMessage(HttpMethod.Put, uploadUrl) { Content = new ByteArrayContent(buffer, 0, n) };
             chunk.Content.Headers.ContentRange = new ContentRangeHeaderValue(sent, sent + n - 1, total);
@@ -284,14 +271,6 @@ public partial class GraphService
             sent += n;
             progress?.Invoke(sent);
         }
-    }
-
-    private static async Task CopyUpToAsync(Stream from, Stream to, long limit, CancellationToken ct)
-    {
-        var buffer = new byte[81920];
-        int read;
-        while (to.Length < limit && (read = await from.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, limit - to.Length)), ct)) > 0)
-            await to.WriteAsync(buffer.AsMemory(0, read), ct);
     }
 
     private static string ConflictQuery(string? conflictBehavior) =>

@@ -14,7 +14,6 @@ public static partial class Graph
     sealed class UploadSession
     {
         public string UserId = "", DriveId = "", ParentId = "", Name = "", Conflict = "replace";
-        public long Total = -1;
         public MemoryStream Data = new();
     }
 
@@ -26,8 +25,6 @@ public static partial class Graph
 
     /// <summary>A drive item addressed by a Graph path: root or items/{id}, then :/{name}: and an action.</summary>
     readonly record struct Address(Drive Drive, Item Item, string? ChildName, string Action);
-
-    const string UserListName = "User Information List";
 
     static partial void MapWrite(WebApplication app, Tenant tenant)
     {
@@ -134,9 +131,8 @@ public static partial class Graph
             {
                 if (!range.Success || long.Parse(range.Groups[1].Value) != s.Data.Length || long.Parse(range.Groups[2].Value) - long.Parse(range.Groups[1].Value) + 1 != bytes.Length)
                     return Error(416, "invalidRange", $"Expected a Content-Range starting at {s.Data.Length}.");
-                s.Total = long.Parse(range.Groups[3].Value);
                 s.Data.Write(bytes);
-                if (s.Data.Length < s.Total)
+                if (s.Data.Length < long.Parse(range.Groups[3].Value))
                     return Json(new JObject { ["expirationDateTime"] = DateTime.UtcNow.AddHours(1).ToString("o"), ["nextExpectedRanges"] = new JArray($"{s.Data.Length}-") }, 202);
             }
             sessions.TryRemove(id, out _);
@@ -148,15 +144,13 @@ public static partial class Graph
             }
         });
 
-        app.MapDelete("/_api/v2.0/uploadSession/{id}", (string id) => sessions.TryRemove(id, out _) ? Results.NoContent() : NotFound());
-
         // The copy monitor: pre-authenticated as well.
         app.MapGet("/_api/v2.0/monitor/{id}", (string id) =>
         {
             if (!copies.TryGetValue(id, out var job)) return NotFound();
-            var o = new JObject { ["operation"] = "itemCopy", ["status"] = job.Status, ["percentageComplete"] = job.Status == "completed" ? 100.0 : 0.0 };
+            var o = new JObject { ["status"] = job.Status, ["percentageComplete"] = job.Status == "completed" ? 100.0 : 0.0 };
             if (job.ResourceId != null) o["resourceId"] = job.ResourceId;
-            if (job.Error != null) o["error"] = new JObject { ["code"] = "nameAlreadyExists", ["message"] = job.Error };
+            if (job.Error != null) o["error"] = new JObject { ["code"] = "generalException", ["message"] = job.Error };
             return Json(o, job.Status == "inProgress" ? 202 : 200);
         });
 
@@ -172,9 +166,6 @@ public static partial class Graph
                 return Json(new JObject
                 {
                     ["id"] = item["sharepointIds"]!["listItemId"],
-                    ["webUrl"] = item["webUrl"],
-                    ["createdDateTime"] = item["createdDateTime"],
-                    ["lastModifiedDateTime"] = item["lastModifiedDateTime"],
                     ["parentReference"] = new JObject { ["id"] = d!.ListId, ["siteId"] = item["sharepointIds"]!["siteId"] },
                     ["sharepointIds"] = item["sharepointIds"],
                     ["fields"] = FieldsJson(item, i),
@@ -191,14 +182,14 @@ public static partial class Graph
                 if (UserList(u, siteId) == null) return NotFound();
                 var lists = new JArray(tenant.Drives.Values.Where(d => (d.SiteId ?? "personal-" + d.Id) == siteId).Select(d => new JObject
                 {
-                    ["id"] = d.ListId, ["name"] = d.Name, ["displayName"] = d.Name, ["list"] = new JObject { ["template"] = "documentLibrary" },
+                    ["id"] = d.ListId, ["name"] = d.Name, ["displayName"] = d.Name,
                 }));
                 // Graph lists system lists only when "system" is selected.
                 if (req.Query["$select"].ToString().Split(',').Contains("system"))
                     lists.Add(new JObject
                     {
-                        ["id"] = Tenant.StableGuid("users:" + siteId), ["name"] = "users", ["displayName"] = UserListName,
-                        ["list"] = new JObject { ["template"] = "genericList", ["hidden"] = true }, ["system"] = new JObject(),
+                        ["id"] = Tenant.StableGuid("users:" + siteId), ["name"] = "users", ["displayName"] = "User Information List",
+                        ["system"] = new JObject(),
                     });
                 return Json(new JObject { ["value"] = lists });
             }
@@ -211,8 +202,6 @@ public static partial class Graph
                 var u = tenant.UserFromRequest(req);
                 if (u == null) return Unauthorized();
                 if (UserList(u, siteId) == null) return NotFound();
-                if (listId == Tenant.StableGuid("users:" + siteId))
-                    return Json(new JObject { ["value"] = new JArray(new[] { "EMail", "UserName", "Title" }.Select(n => new JObject { ["name"] = n, ["displayName"] = n, ["text"] = new JObject() })) });
                 var d = tenant.Drives.Values.FirstOrDefault(d => d.ListId == listId && (d.SiteId ?? "personal-" + d.Id) == siteId);
                 return d == null ? NotFound() : Json(new JObject { ["value"] = d.Columns });
             }
@@ -306,7 +295,7 @@ public static partial class Graph
         finalName = name;
         if (!parent.IsFolder) return Error(400, "invalidRequest", "The parent is not a folder.");
         if (IsReadOnly(t, d, parent)) return Error(403, "accessDenied", "Access denied.");
-        if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny("\"*:<>?/\\|".ToCharArray()) >= 0) return Error(400, "invalidRequest", "Invalid name.");
+        if (string.IsNullOrWhiteSpace(name)) return Error(400, "invalidRequest", "A name is required.");
         var clash = ChildNamed(t, d, parent, name);
         if (clash == null || clash == self || conflict == "replace") return null;
         if (conflict != "rename") return Error(409, "nameAlreadyExists", $"The specified item name '{name}' already exists.");
@@ -410,15 +399,11 @@ public static partial class Graph
             await Task.Delay(300);
             lock (t)
             {
-                if (!a.Drive.Items.ContainsKey(a.Item.Id) || !destDrive!.Items.ContainsKey(dest.Id))
+                string finalName = name;
+                if (!a.Drive.Items.ContainsKey(a.Item.Id) || !destDrive!.Items.ContainsKey(dest.Id)
+                    || CheckTarget(t, destDrive, dest, name, conflict, null, out finalName) != null)
                 {
-                    job.Error = "The source or the destination is gone.";
-                    job.Status = "failed";
-                    return;
-                }
-                if (CheckTarget(t, destDrive, dest, name, conflict, null, out var finalName) != null)
-                {
-                    job.Error = $"The specified item name '{name}' already exists.";
+                    job.Error = $"Copying '{name}' failed: the source or the destination is gone, or the name is taken.";
                     job.Status = "failed";
                     return;
                 }
