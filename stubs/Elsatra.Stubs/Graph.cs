@@ -73,6 +73,10 @@ public static partial class Graph
         return new JObject { ["user"] = new JObject { ["id"] = userId, ["displayName"] = u?.DisplayName ?? "", ["email"] = u?.Mail ?? "" } };
     }
 
+    /// <summary>A file's size, or a folder's: all the files under it, as Graph counts it.</summary>
+    public static long TreeSize(Tenant t, Drive d, Item i) =>
+        i.IsFolder ? t.Children(d, i).Sum(c => TreeSize(t, d, c)) : i.Content.Length;
+
     /// <summary>A driveItem in Graph's shape.</summary>
     public static JObject ItemJson(Tenant t, Drive d, Item i)
     {
@@ -82,7 +86,7 @@ public static partial class Graph
         {
             ["id"] = i.Id,
             ["name"] = i.ParentId == null ? "root" : i.Name,
-            ["size"] = i.IsFolder ? t.Children(d, i).Sum(c => (long)c.Content.Length) : i.Content.Length,
+            ["size"] = TreeSize(t, d, i),
             ["createdDateTime"] = i.Created.UtcDateTime.ToString("o"),
             ["lastModifiedDateTime"] = i.Modified.UtcDateTime.ToString("o"),
             ["webUrl"] = webUrl,
