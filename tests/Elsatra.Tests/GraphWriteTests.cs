@@ -9,7 +9,8 @@ public class GraphWriteTests(ElsatraHost host)
 {
     private static string Unique(string stem) => $"{stem}-{Guid.NewGuid().ToString("N")[..8]}";
 
-    private async Task<string> NewFolderAsync(string parentId = "onedrive")
+    // Work goes into folders of the Marketing library, whose listing no other test pins down.
+    private async Task<string> NewFolderAsync(string parentId = "library:mkt-docs")
     {
         var (status, body) = await host.SendJsonAsync(HttpMethod.Post, "/api/nodes/create", new { parentId, name = Unique("gw"), kind = "folder" });
         Assert.Equal(200, status);
@@ -49,7 +50,7 @@ public class GraphWriteTests(ElsatraHost host)
     {
         await host.SignInAsAsync();
         string folder = await NewFolderAsync();
-        Assert.StartsWith("folder:adele-od~", folder);
+        Assert.StartsWith("folder:mkt-docs~", folder);
         var (status, _) = await host.SendJsonAsync(HttpMethod.Post, "/api/nodes/create", new { parentId = folder, name = "empty.txt", kind = "file" });
         Assert.Equal(200, status);
         var (sub, body) = await host.SendJsonAsync(HttpMethod.Post, "/api/nodes/create", new { parentId = folder, name = "Sub", kind = "folder" });
@@ -163,7 +164,7 @@ public class GraphWriteTests(ElsatraHost host)
     public async Task CrossCopyBringsFilesFromTheOtherAccountAndReportsConflicts()
     {
         await host.SignInAsAsync(ElsatraHost.Pat);
-        string source = await NewFolderAsync();
+        string source = await NewFolderAsync("onedrive");
         await UploadAsync(source, "a.txt", new StringContent("from pat"));
         await UploadAsync(source, "b.txt", new StringContent("also from pat"));
         var items = (await ChildrenAsync(source)).Select(c => new { id = (string)c["id"]!, name = (string)c["name"]! }).ToArray();
