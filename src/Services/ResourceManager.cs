@@ -8,7 +8,7 @@ public static class ResourceManager
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Elsatra");
 
     /// <summary>The data files this program keeps; earlier builds wrote them beside the executable.</summary>
-    private static readonly string[] DataFilePatterns = { "favorites-*.json" };
+    private static readonly string[] DataFilePatterns = { "favorites-*.json", "msal-cache.bin", "active-account.txt" };
 
     public static void EnsureDataDirectory() => Directory.CreateDirectory(DataDirectory);
 

@@ -85,14 +85,14 @@ public class LocalTests(ElsatraHost host)
 
             await host.SignInAsAsync();
             var (status, folder) = await host.SendJsonAsync(HttpMethod.Post, "/api/nodes/create",
-                new { parentId = "onedrive", name = $"clip-{_tag}", kind = "folder" });
+                new { parentId = "library:mkt-docs", name = $"clip-{_tag}", kind = "folder" }); // a listing no test pins down
             Assert.Equal(200, status);
             string folderId = (string)folder["id"]!;
             var (upStatus, up) = await host.SendJsonAsync(HttpMethod.Post, $"/api/nodes/upload-local?targetId={Uri.EscapeDataString(folderId)}");
             Assert.Equal(200, upStatus);
             Assert.Equal(2, (int)up["uploaded"]!);
             var children = (JArray)await host.GetJsonAsync($"/api/nodes/children/{Uri.EscapeDataString(folderId)}");
-            Assert.Equal([Path.GetFileName(a), Path.GetFileName(b)], children.Select(c => (string?)c["name"]).Order());
+            Assert.Equal(new[] { Path.GetFileName(a), Path.GetFileName(b) }.Order(), children.Select(c => (string?)c["name"]).Order());
 
             Assert.Equal(200, (await host.SendJsonAsync(HttpMethod.Post, "/api/nodes/clipboard/clear")).Status);
             Assert.Empty((JArray)(await host.GetJsonAsync("/api/nodes/clipboard"))["files"]!);
