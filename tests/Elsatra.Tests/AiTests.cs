@@ -89,6 +89,13 @@ public class AiTests(ElsatraHost host)
 
         var person = Card(await ToolAsync("ShareToTeams", new { message = "hi", targetName = "Megan" }), "COMPOSE_TEAMS")["targets"]!.Single();
         Assert.Equal(("person", "megan@contoso.example"), ((string)person["kind"]!, (string)person["email"]!));
+
+        // Signed out, the attachment lookup fails before anything has streamed: a 401 of its own.
+        while (((JArray)await host.GetJsonAsync("/api/auth/accounts")).Count > 0)
+            await host.SendJsonAsync(HttpMethod.Post, "/api/auth/logout");
+        var signedOut = await host.Http.PostAsync("/api/ai/chat", JsonContent.Create(Turn("tool:ComposeEmail "
+            + JsonConvert.SerializeObject(new { toRecipients = new[] { "megan@contoso.example" }, subject = "Q3", body = "b", attachmentItemIds = new[] { budget } }))));
+        Assert.Equal(401, (int)signedOut.StatusCode);
     }
 
     [Fact]
