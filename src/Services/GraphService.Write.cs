@@ -17,7 +17,6 @@ public partial class GraphService
     public Task CrossTenantCopyFileAsync(string srcAccountId, string srcId, string? destAccountId, string destParentId, string name, long size,
         string conflictBehavior, Action<long> progress, CancellationToken ct) => throw new NotImplementedException();
     public Task RenameItemAsync(string id, string name) => throw new NotImplementedException();
-    public Task DeleteItemForApiAsync(string id) => throw new NotImplementedException();
     public Task<List<MetadataFieldDto>> GetMetadataForApiAsync(string id) => throw new NotImplementedException();
     public Task UpdateMetadataForApiAsync(string id, JObject body) => throw new NotImplementedException();
 }

@@ -77,6 +77,8 @@ public sealed class RecycleEntry
     public List<Item> Descendants = new();
     public string DeletedBy = "";
     public DateTimeOffset Deleted;
+    /// <summary>The folder it was deleted from, server-relative without the leading slash (SharePoint's DirName).</summary>
+    public string DirName = "";
 }
 
 public sealed class Team
