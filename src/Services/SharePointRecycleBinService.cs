@@ -98,14 +98,15 @@ public class SharePointRecycleBinService
         {
             string text = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
-                throw new HttpRequestException($"{ErrorMessage(text)} ({(int)resp.StatusCode})", null, resp.StatusCode);
+                throw new HttpRequestException($"{ErrorMessage(text, resp.ReasonPhrase)} ({(int)resp.StatusCode})", null, resp.StatusCode);
             return text.Length == 0 ? new JObject() : JObject.Parse(text);
         }
     }
 
     // SharePoint's error shape is {"odata.error":{"message":{"value"}}}, Graph's {"error":{"message"}}.
-    private static string ErrorMessage(string body)
+    private static string ErrorMessage(string body, string? reason)
     {
+        if (string.IsNullOrWhiteSpace(body)) return reason ?? "No answer";
         try
         {
             var o = JObject.Parse(body);
