@@ -18,9 +18,7 @@ public static partial class Graph
                 var item = FindItem(tenant, user, driveId, itemId, out var drive);
                 if (item == null || drive == null) return NotFound();
                 if (item.ParentId == null) return Error(400, "invalidRequest", "The root of a drive cannot be deleted.");
-                string path = tenant.PathOf(drive, item);
-                if (drive.ReadOnlyFolders.Any(f => path == "/" + f || path.StartsWith("/" + f + "/", StringComparison.Ordinal)))
-                    return Error(403, "accessDenied", "Access denied: the folder is read-only.");
+                if (IsReadOnly(tenant, drive, item)) return Error(403, "accessDenied", "Access denied.");
 
                 var parentPath = tenant.PathOf(drive, drive.Items[item.ParentId!]);
                 var entry = new RecycleEntry

@@ -51,7 +51,10 @@ public static partial class SharePoint
     {
         bin = null;
         var user = tenant.UserFromRequest(req);
-        if (user == null) return BinError(401, "-2147024891, System.UnauthorizedAccessException", "Access denied.");
+        // The token must be one for this SharePoint host, not Graph's.
+        string? aud = (string?)Tokens.Read(req.Headers.Authorization.ToString())?["aud"];
+        if (user == null || aud?.TrimEnd('/') != tenant.Origin)
+            return BinError(401, "-2147024891, System.UnauthorizedAccessException", "Access denied.");
         string sitePath = $"/{kind}/{name}";
         var drives = tenant.Drives.Values
             .Where(d => string.Equals(new Uri(tenant.SiteUrlOf(d)).AbsolutePath, sitePath, StringComparison.OrdinalIgnoreCase)).ToList();

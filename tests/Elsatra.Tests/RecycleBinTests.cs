@@ -39,27 +39,31 @@ public class RecycleBinTests(ElsatraHost host)
     }
 
     [Fact]
-    public async Task UnknownItemsAndRootsAreRefusedWithAnError()
+    public async Task UnknownItemsRootsAndReadOnlyFilesAreRefused()
     {
         await host.SignInAsAsync(ElsatraHost.Adele);
-        var (status, body) = await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/onedrive/{Guid.NewGuid()}/restore");
+        var (status, body) = await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/library:hr-docs/{Guid.NewGuid()}/restore");
         Assert.Equal(500, status);
         Assert.Contains("expected range", (string?)body["error"]);
 
-        // A library root is not a deletable item; an item id the drive does not hold is Graph's 404.
-        (status, _) = await host.SendJsonAsync(HttpMethod.Delete, "/api/nodes/library:hr-docs");
-        Assert.Equal(400, status);
-        (status, _) = await host.SendJsonAsync(HttpMethod.Delete, "/api/nodes/" + Uri.EscapeDataString("file:hr-docs~01NOSUCHITEM"));
-        Assert.Equal(404, status);
+        // A library root is no deletable item; an item the drive does not hold is Graph's 404,
+        // one in a read-only folder Graph's 403.
+        Assert.Equal(400, (await host.SendJsonAsync(HttpMethod.Delete, "/api/nodes/library:hr-docs")).Status);
+        Assert.Equal(404, (await host.SendJsonAsync(HttpMethod.Delete, "/api/nodes/" + Uri.EscapeDataString("file:hr-docs~01NOSUCHITEM"))).Status);
+        string policies = (string)(await ChildNamedAsync("library:hr-docs", "Policies"))!["id"]!;
+        string policy = (string)(await ChildNamedAsync(policies, "leave-policy.txt"))!["id"]!;
+        Assert.Equal(403, (await host.SendJsonAsync(HttpMethod.Delete, "/api/nodes/" + Uri.EscapeDataString(policy))).Status);
+        Assert.NotNull(await ChildNamedAsync(policies, "leave-policy.txt"));
     }
 
     [Fact]
-    public async Task RecycleBinOfASiteTheUserIsNotAMemberOfIsForbidden()
+    public async Task RecycleBinOfAnotherOrganisationsLibraryIsRefused()
     {
+        // Graph does not show Pat the Contoso library, so its site (and bin) is never reached.
         await host.SignInAsAsync(ElsatraHost.Pat);
         var (status, body) = await host.SendJsonAsync(HttpMethod.Get, "/api/recyclebin/library:hr-docs");
-        Assert.True(status == 403, $"{status} {body}");
-        (status, _) = await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/library:hr-docs/{Guid.NewGuid()}/restore");
-        Assert.Equal(403, status);
+        Assert.Equal(500, status);
+        Assert.Contains("could not be found", (string?)body["error"]);
+        Assert.Equal(500, (await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/library:hr-docs/{Guid.NewGuid()}/restore")).Status);
     }
 }
