@@ -122,7 +122,6 @@ public partial class GraphService
     public Task RenameItemAsync(string id, string name) =>
         SendJsonAsync(new HttpMethod("PATCH"), ParseNodeId(id).ItemPath, new JObject { ["name"] = name });
 
-    public Task DeleteItemForApiAsync(string id) => throw new NotImplementedException();
 
     public async Task<List<MetadataFieldDto>> GetMetadataForApiAsync(string id)
     {
