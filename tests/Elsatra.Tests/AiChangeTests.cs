@@ -61,7 +61,7 @@ public class AiChangeTests(ElsatraHost host)
             Assert.True(frames.Count > 1 && frames[0].StartsWith("[STATUS: ") && frames[^1] == "[DONE]", tool + ": " + string.Join(" | ", frames));
         }
         Assert.Equal(new[] { "a2.txt", "b.txt", "empty.docx", "F1", "F2", "F3", "Made", "n1.docx", "n2.xlsx", "sub" }, await NamesAsync(folder));
-        Assert.Equal(new[] { "b.txt", "c.txt" }, await NamesAsync(sub));
+        await EventuallyAsync(sub, "b.txt", "c.txt"); // a copy runs a moment after Graph accepts it
     }
 
     [Fact]
@@ -78,10 +78,10 @@ public class AiChangeTests(ElsatraHost host)
         } });
         string said = Text(renamed);
         Assert.Contains("\"succeeded\":1", said);
-        Assert.Contains("ghost.txt", said);
+        Assert.Contains("\"failures\":[{\"name\":\"ghost.txt\"", said);
         await ToolAsync("CopyItems", new { destinationFolderId = sub, items = new[] { new { id = x, name = "x2.txt" } } });
         await ToolAsync("MoveItems", new { destinationFolderId = sub, items = new[] { new { id = y, name = "y.txt" } } });
-        Assert.Equal(new[] { "x2.txt", "y.txt" }, await NamesAsync(sub));
+        await EventuallyAsync(sub, "x2.txt", "y.txt");
 
         var archived = await ToolAsync("ArchiveItems", new { destinationFolderId = folder, newItemName = "Old", items = new[]
         {
@@ -108,7 +108,7 @@ public class AiChangeTests(ElsatraHost host)
         string file = await UploadAsync(folder, name, "first");
         await UploadAsync(folder, name, "second");
         var versions = (JArray)await host.GetJsonAsync($"/api/files/{Uri.EscapeDataString(file)}/versions");
-        string oldest = (string)versions.OrderBy(v => (string?)v["lastModified"]).First()["id"]!;
+        string oldest = (string)versions[^1]["id"]!; // Graph lists the newest first
         await ToolAsync("RestoreFileVersion", new { sourceItemId = file, sourceName = name, versionId = oldest });
         Assert.Equal("first", Encoding.UTF8.GetString(await ContentAsync(file)));
 
@@ -173,11 +173,11 @@ public class AiChangeTests(ElsatraHost host)
             destinationAccount = "fabrikam", destinationFolderHint = destName,
         });
         Assert.Equal("[DONE]", plan[^1]);
-        Assert.Contains("same.txt", Text(plan));
+        Assert.Contains("\"conflicts\":[{\"name\":\"same.txt\"}]", Text(plan));
         var card = Card(await ToolAsync("ExecuteTransfer", new { conflictBehavior = "skip" }), "ExecuteTransfer");
         Assert.Equal("Transfer", (string?)card["actionType"]);
         var done = await ConfirmAsync((string)card["confirmationId"]!, true);
-        Assert.Contains("\"copied\":1", Text(done));
+        Assert.Contains("\"copied\":1,\"copiedNames\":[\"fresh.txt\"],\"skipped\":1", Text(done));
 
         await host.SignInAsAsync(ElsatraHost.Pat);
         Assert.Equal(new[] { "fresh.txt", "same.txt" }, await NamesAsync(dest));
@@ -259,6 +259,13 @@ public class AiChangeTests(ElsatraHost host)
 
     private async Task<string[]> NamesAsync(string folderId) =>
         (await ChildrenAsync(folderId)).Select(c => (string)c["name"]!).Order(StringComparer.OrdinalIgnoreCase).ToArray();
+
+    private async Task EventuallyAsync(string folderId, params string[] names)
+    {
+        for (int i = 0; i < 40 && !(await NamesAsync(folderId)).SequenceEqual(names); i++)
+            await Task.Delay(100);
+        Assert.Equal(names, await NamesAsync(folderId));
+    }
 
     private async Task<string> ChildIdAsync(string folderId, string name) =>
         (string)(await ChildrenAsync(folderId)).First(c => (string?)c["name"] == name)["id"]!;
