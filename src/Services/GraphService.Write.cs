@@ -122,7 +122,6 @@ public partial class GraphService
     public Task RenameItemAsync(string id, string name) =>
         SendJsonAsync(new HttpMethod("PATCH"), ParseNodeId(id).ItemPath, new JObject { ["name"] = name });
 
-
     public async Task<List<MetadataFieldDto>> GetMetadataForApiAsync(string id)
     {
         var (listItem, siteId, columns) = await GetListItemAsync(ParseNodeId(id));
