@@ -54,7 +54,7 @@ public static partial class Graph
             ["lastModifiedDateTime"] = d.Items.Values.Max(i => i.Modified).UtcDateTime.ToString("o"),
         };
 
-        IEnumerable<Site> SitesOf(User u) => tenant.Sites.Where(s => s.Members.Contains(u.Id));
+        IEnumerable<Site> SitesOf(User u) => tenant.Sites.Where(s => s.Members.Contains(u.Id) || s.Visitors.Contains(u.Id));
 
         // Words of a name or text, for word-prefix matching as Graph's search does.
         string[] Words(string text) =>

@@ -18,7 +18,7 @@ public static partial class Graph
                 var item = FindItem(tenant, user, driveId, itemId, out var drive);
                 if (item == null || drive == null) return NotFound();
                 if (item.ParentId == null) return Error(400, "invalidRequest", "The root of a drive cannot be deleted.");
-                if (IsReadOnly(tenant, drive, item)) return Error(403, "accessDenied", "Access denied.");
+                if (IsReadOnly(tenant, drive, item) || tenant.IsVisitor(user, drive)) return Error(403, "accessDenied", "Access denied.");
 
                 var parentPath = tenant.PathOf(drive, drive.Items[item.ParentId!]);
                 var entry = new RecycleEntry

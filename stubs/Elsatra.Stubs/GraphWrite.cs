@@ -37,10 +37,10 @@ public static partial class Graph
         {
             var site = tenant.Sites.FirstOrDefault(s => s.Id == siteId);
             var personal = siteId.StartsWith("personal-") && tenant.Drives.TryGetValue(siteId["personal-".Length..], out var pd) ? pd : null;
-            if (site == null ? personal == null || !tenant.CanReach(u, personal) : !site.Members.Contains(u.Id))
+            if (site == null ? personal == null || !tenant.CanReach(u, personal) : !site.Members.Contains(u.Id) && !site.Visitors.Contains(u.Id))
                 return null;
             if (!userLists.TryGetValue(siteId, out var list))
-                userLists[siteId] = list = site != null ? site.Members.ToList() : new List<string> { personal!.OwnerId! };
+                userLists[siteId] = list = site != null ? site.Members.Concat(site.Visitors).ToList() : new List<string> { personal!.OwnerId! };
             return list;
         }
 
@@ -264,6 +264,8 @@ public static partial class Graph
             rest = end < 0 ? "" : rest[(end + 1)..];
             if (child.Length == 0 || child.Contains('/')) return (u, default, Error(400, "invalidRequest", "Only a name directly under the item is supported."));
         }
+        // A visitor may read (and copy out of) a site, but not change it.
+        if (t.IsVisitor(u, drive) && rest.Trim('/') != "copy") return (u, default, Error(403, "accessDenied", "Access denied."));
         return (u, new Address(drive, item, child, rest.Trim('/')), null);
     }
 

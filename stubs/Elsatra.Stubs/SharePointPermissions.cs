@@ -42,7 +42,7 @@ public static partial class SharePoint
                     var d = drives.FirstOrDefault(x => string.Equals(x.ListId, list.Groups[1].Value, StringComparison.OrdinalIgnoreCase));
                     if (d == null)
                         return Fail(404, "-1, System.ArgumentException", "List does not exist.");
-                    return tenant.CanReach(u, d) ? Graph.Json(full) : Fail(403, "-2147024891, System.UnauthorizedAccessException", "Access denied.");
+                    return tenant.CanReach(u, d) ? Graph.Json(tenant.IsVisitor(u, d) ? read : full) : Fail(403, "-2147024891, System.UnauthorizedAccessException", "Access denied.");
                 }
 
                 var folder = Regex.Match(rest, @"^GetFolderByServerRelativeUrl\('(.*)'\)/ListItemAllFields/EffectiveBasePermissions$");
@@ -65,7 +65,7 @@ public static partial class SharePoint
                         if (item == null)
                             return Fail(404, "-2147024894, System.IO.FileNotFoundException", "File Not Found.");
                     }
-                    bool readOnly = d.ReadOnlyFolders.Any(f => rel.Equals(f, StringComparison.OrdinalIgnoreCase)
+                    bool readOnly = tenant.IsVisitor(u, d) || d.ReadOnlyFolders.Any(f => rel.Equals(f, StringComparison.OrdinalIgnoreCase)
                         || rel.StartsWith(f + "/", StringComparison.OrdinalIgnoreCase));
                     return Graph.Json(readOnly ? read : full);
                 }

@@ -59,7 +59,8 @@ public static partial class SharePoint
         var drives = tenant.Drives.Values
             .Where(d => string.Equals(new Uri(tenant.SiteUrlOf(d)).AbsolutePath, sitePath, StringComparison.OrdinalIgnoreCase)).ToList();
         if (drives.Count == 0) return BinError(404, "-2147024894, System.IO.FileNotFoundException", "File Not Found.");
-        if (!drives.Any(d => tenant.CanReach(user, d)))
+        // Visitors have no right to the site's recycle bin.
+        if (!drives.Any(d => tenant.CanReach(user, d) && !tenant.IsVisitor(user, d)))
             return BinError(403, "-2147024891, System.UnauthorizedAccessException", "Access denied. You do not have permission to perform this action or access this resource.");
         string siteUrl = tenant.SiteUrlOf(drives[0]);
         if (!tenant.RecycleBins.TryGetValue(siteUrl, out bin)) tenant.RecycleBins[siteUrl] = bin = new List<RecycleEntry>();

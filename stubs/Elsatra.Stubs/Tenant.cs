@@ -28,6 +28,8 @@ public sealed class Site
     public string Type = "site";
     public string WebUrl = "";
     public List<string> Members = new();
+    /// <summary>Read-only visitors: they see the site's libraries but change nothing there.</summary>
+    public List<string> Visitors = new();
     public List<string> DriveIds = new();
 }
 
@@ -128,6 +130,7 @@ public sealed class Tenant
                 Id = (string)x["id"]!, TenantId = (string)x["tenantId"]!, Name = (string)x["name"]!,
                 DisplayName = (string)x["displayName"]!, Type = (string?)x["type"] ?? "site",
                 Members = x["members"]!.Select(m => (string)m!).ToList(),
+                Visitors = x["visitors"]?.Select(m => (string)m!).ToList() ?? new(),
             };
             s.WebUrl = $"{origin}/{(s.Type == "team" ? "teams" : "sites")}/{s.Name}";
             foreach (var lib in x["libraries"]!)
@@ -232,7 +235,9 @@ public sealed class Tenant
 
     /// <summary>The drives a user may reach: their own OneDrive and the libraries of their sites.</summary>
     public bool CanReach(User u, Drive d) =>
-        d.OwnerId == u.Id || (d.SiteId != null && Sites.Any(s => s.Id == d.SiteId && s.Members.Contains(u.Id)));
+        d.OwnerId == u.Id || (d.SiteId != null && Sites.Any(s => s.Id == d.SiteId && (s.Members.Contains(u.Id) || s.Visitors.Contains(u.Id))));
+
+    public bool IsVisitor(User u, Drive d) => d.SiteId != null && Sites.Any(s => s.Id == d.SiteId && s.Visitors.Contains(u.Id));
 
     public IEnumerable<Item> Children(Drive d, Item parent) =>
         d.Items.Values.Where(i => i.ParentId == parent.Id).OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase);

@@ -57,13 +57,11 @@ public class RecycleBinTests(ElsatraHost host)
     }
 
     [Fact]
-    public async Task RecycleBinOfAnotherOrganisationsLibraryIsRefused()
+    public async Task VisitorOfTheSiteIsRefusedItsRecycleBin()
     {
-        // Graph does not show Pat the Contoso library, so its site (and bin) is never reached.
-        await host.SignInAsAsync(ElsatraHost.Pat);
-        var (status, body) = await host.SendJsonAsync(HttpMethod.Get, "/api/recyclebin/library:hr-docs");
-        Assert.Equal(500, status);
-        Assert.Contains("could not be found", (string?)body["error"]);
-        Assert.Equal(500, (await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/library:hr-docs/{Guid.NewGuid()}/restore")).Status);
+        // Megan only visits the HR site: Graph shows her its library, SharePoint refuses her its bin.
+        await host.SignInAsAsync("megan@contoso.example");
+        Assert.Equal(403, (await host.SendJsonAsync(HttpMethod.Get, "/api/recyclebin/library:hr-docs")).Status);
+        Assert.Equal(403, (await host.SendJsonAsync(HttpMethod.Post, $"/api/recyclebin/library:hr-docs/{Guid.NewGuid()}/restore")).Status);
     }
 }
