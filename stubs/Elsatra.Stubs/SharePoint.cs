@@ -1,5 +1,5 @@
 // Replacement for SharePoint REST (the endpoints Elsatra calls only): effective permissions
-// (SharePoint.cs) and the recycle bin (SharePointRecycle.cs), over the same in-memory tenant.
+// (SharePointPermissions.cs) and the recycle bin (SharePointRecycle.cs), over the same in-memory tenant.
 namespace Elsatra.Stubs;
 
 public static partial class SharePoint
