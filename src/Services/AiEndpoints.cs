@@ -1,4 +1,3 @@
-using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -128,8 +127,8 @@ public static class AiEndpoints
         try { more = await e.MoveNextAsync(); }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
-            await (IsSignInRequired(ex)
-                ? Results.Json(new { error = "Sign-in required", kind = ex.GetType().Name }, statusCode: 401)
+            await (LocalApiService.IsSignInRequired(ex)
+                ? LocalApiService.SignInRequiredResult(ex)
                 : Results.Json(new { error = ex.Message }, statusCode: 500)).ExecuteAsync(ctx);
             return;
         }
@@ -142,13 +141,4 @@ public static class AiEndpoints
             more = await e.MoveNextAsync();
         }
     }
-
-    // As LocalApiService decides it.
-    private static bool IsSignInRequired(Exception ex) => ex switch
-    {
-        Microsoft.Identity.Client.MsalUiRequiredException => true,
-        InvalidOperationException ioe when ioe.Message.Contains("signed") => true,
-        HttpRequestException hre when hre.StatusCode == HttpStatusCode.Unauthorized => true,
-        _ => false,
-    };
 }

@@ -27,7 +27,6 @@ public class AuthManager
     public AuthManager(string clientId, string authority)
     {
         ClientId = clientId;
-        Authority = authority;
         _app = PublicClientApplicationBuilder.Create(clientId)
             .WithAuthority(authority)
             .WithInstanceDiscovery(false)
@@ -51,7 +50,6 @@ public class AuthManager
     }
 
     public string ClientId { get; }
-    public string Authority { get; }
     public bool IsSignedIn => _active != null;
     public string UserEmail => _active?.Username ?? string.Empty;
 
@@ -159,11 +157,9 @@ public class AuthManager
 
     private async Task InteractiveAsync(IAccount? account)
     {
-        // The loopback listener would otherwise wait for ever if the browser never comes back.
-        using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         var builder = _app.AcquireTokenInteractive(GraphScopes).WithUseEmbeddedWebView(false);
         builder = account != null ? builder.WithAccount(account) : builder.WithPrompt(Prompt.SelectAccount);
-        var result = await builder.ExecuteAsync(cts.Token);
+        var result = await builder.ExecuteAsync();
         SetActive(result.Account);
     }
 

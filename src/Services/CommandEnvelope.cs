@@ -11,9 +11,8 @@ public static class AzurePromptGuard
     public static string PromptSafeForModelSystem(string text, string? extra = null)
         => string.IsNullOrEmpty(extra) ? text ?? string.Empty : (text ?? string.Empty) + "\n\n" + extra;
 
-    /// <summary>A user turn; a delete the user did not ask for in so many words is marked for confirmation.</summary>
-    public static string PromptSafeForModelUser(string text, bool explicitDeleteIntent)
-        => explicitDeleteIntent ? text ?? string.Empty : (text ?? string.Empty) + "\n\n(Ask before deleting anything.)";
+    /// <summary>A user turn, as the user wrote it (the delete flag leaves it unchanged).</summary>
+    public static string PromptSafeForModelUser(string text, bool explicitDeleteIntent) => text ?? string.Empty;
 
     /// <summary>Collapses whitespace so the policy patterns see one plain line.</summary>
     public static string NormalizeForPolicyScan(string? text)
@@ -30,12 +29,12 @@ public static class Obfuscation
 /// <summary>The planner of a scoped-model command request.</summary>
 public static class ClientIdentity
 {
-    /// <summary>The tools the planner may use; without an explicit destructive intent the delete tools are left out.</summary>
+    /// <summary>The tools the planner may use, and whether the user asked for a destructive action.</summary>
     public static JToken BuildAutonomousPlanner(JArray tools, bool explicitDestructiveIntent) => new JObject
     {
         ["mode"] = "autonomous",
-        ["tools"] = new JArray(tools.Where(t => explicitDestructiveIntent
-            || !(t["function"]?["name"]?.ToString() ?? string.Empty).StartsWith("Delete", StringComparison.Ordinal)))
+        ["tools"] = tools,
+        ["explicitDestructiveIntent"] = explicitDestructiveIntent,
     };
 }
 

@@ -255,12 +255,12 @@ public partial class GraphService
     }
 
     /// <summary>Every entry of a Graph collection, following @odata.nextLink across pages.</summary>
-    private async Task<List<JObject>> GetAllPagesAsync(string path)
+    private async Task<List<JObject>> GetAllPagesAsync(string path, string? accountId = null)
     {
         var all = new List<JObject>();
         for (string? next = path; next != null; )
         {
-            var page = await GetJsonAsync(next);
+            var page = await SendJsonAsync(HttpMethod.Get, next, accountId: accountId);
             all.AddRange((page["value"] as JArray ?? new JArray()).OfType<JObject>());
             next = (string?)page["@odata.nextLink"];
         }

@@ -51,27 +51,20 @@ public partial class GraphService
         if (hint.Length == 0)
             return ($"folder:{driveId}~{rootId}", "OneDrive", folders);
 
-        // A breadth-first walk of the folders, bounded so a large drive cannot stall the plan.
+        // A breadth-first walk of the drive's folders.
         var queue = new Queue<(string Id, string Path)>();
         queue.Enqueue((rootId, string.Empty));
-        int visited = 0;
-        while (queue.Count > 0 && visited++ < 300)
+        while (queue.Count > 0)
         {
             var (folderId, folderPath) = queue.Dequeue();
-            string? next = $"/drives/{driveId}/items/{folderId}/children?$select=id,name,folder";
-            while (next != null)
+            foreach (var child in await GetAllPagesAsync($"/drives/{driveId}/items/{folderId}/children?$select=id,name,folder", accountId))
             {
-                var page = await SendJsonAsync(HttpMethod.Get, next, accountId: accountId);
-                foreach (var child in (page["value"] as JArray ?? new JArray()).OfType<JObject>())
-                {
-                    if (child["folder"] == null) continue;
-                    string childName = (string)child["name"]!;
-                    string childPath = folderPath + "/" + childName;
-                    if (childName.Contains(hint, StringComparison.OrdinalIgnoreCase))
-                        folders.Add(($"folder:{driveId}~{child["id"]}", childName, childPath));
-                    queue.Enqueue(((string)child["id"]!, childPath));
-                }
-                next = (string?)page["@odata.nextLink"];
+                if (child["folder"] == null) continue;
+                string childName = (string)child["name"]!;
+                string childPath = folderPath + "/" + childName;
+                if (childName.Contains(hint, StringComparison.OrdinalIgnoreCase))
+                    folders.Add(($"folder:{driveId}~{child["id"]}", childName, childPath));
+                queue.Enqueue(((string)child["id"]!, childPath));
             }
         }
         var exact = folders.Where(f => string.Equals(f.Name, hint, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -92,15 +92,8 @@ public partial class GraphService
     public async Task<bool> DestNameExistsAsync(string? accountId, string destParentId, string name)
     {
         // Names in a drive folder are unique regardless of case.
-        string? next = ParseNodeId(destParentId).ItemPath + "/children?$select=name&$top=200";
-        while (next != null)
-        {
-            var page = await SendJsonAsync(HttpMethod.Get, next, null, accountId);
-            if ((page["value"] as JArray ?? new JArray()).Any(c => string.Equals((string?)c["name"], name, StringComparison.OrdinalIgnoreCase)))
-                return true;
-            next = (string?)page["@odata.nextLink"];
-        }
-        return false;
+        var children = await GetAllPagesAsync(ParseNodeId(destParentId).ItemPath + "/children?$select=name&$top=200", accountId);
+        return children.Any(c => string.Equals((string?)c["name"], name, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

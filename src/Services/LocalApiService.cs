@@ -1082,7 +1082,7 @@ public static class LocalApiService
     /// /api/auth/login: an MSAL UI-required error, a "not signed in" state error, or a 401
     /// from the upstream service.
     /// </summary>
-    private static bool IsSignInRequired(Exception ex) => ex switch
+    internal static bool IsSignInRequired(Exception ex) => ex switch
     {
         Microsoft.Identity.Client.MsalUiRequiredException => true,
         InvalidOperationException ioe when ioe.Message.Contains("signed") => true,
@@ -1094,6 +1094,6 @@ public static class LocalApiService
     /// Shapes a sign-in-required 401 for the frontend as an {error, kind} JSON envelope, where
     /// kind names the exception type that triggered it.
     /// </summary>
-    private static IResult SignInRequiredResult(Exception ex) => Results.Json(
+    internal static IResult SignInRequiredResult(Exception ex) => Results.Json(
         new { error = "Sign-in required", kind = ex.GetType().Name }, statusCode: 401);
 }

@@ -279,7 +279,7 @@ public static partial class Graph
     static string ConflictOf(HttpRequest req, JObject? body, string fallback) =>
         (string?)body?["@microsoft.graph.conflictBehavior"] ?? req.Query["@microsoft.graph.conflictBehavior"].FirstOrDefault() ?? fallback;
 
-    static bool IsReadOnly(Tenant t, Drive d, Item i)
+    internal static bool IsReadOnly(Tenant t, Drive d, Item i)
     {
         string path = t.PathOf(d, i);
         return d.ReadOnlyFolders.Any(f => path == "/" + f || path.StartsWith("/" + f + "/"));

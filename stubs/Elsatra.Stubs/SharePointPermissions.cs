@@ -65,8 +65,7 @@ public static partial class SharePoint
                         if (item == null)
                             return Fail(404, "-2147024894, System.IO.FileNotFoundException", "File Not Found.");
                     }
-                    bool readOnly = tenant.IsVisitor(u, d) || d.ReadOnlyFolders.Any(f => rel.Equals(f, StringComparison.OrdinalIgnoreCase)
-                        || rel.StartsWith(f + "/", StringComparison.OrdinalIgnoreCase));
+                    bool readOnly = tenant.IsVisitor(u, d) || Graph.IsReadOnly(tenant, d, item);
                     return Graph.Json(readOnly ? read : full);
                 }
                 return Fail(404, "-2147024894, System.IO.FileNotFoundException", "File Not Found.");

@@ -95,7 +95,6 @@ public sealed class Team
 public sealed class Tenant
 {
     public string Origin = "";
-    public Dictionary<string, string> TenantNames = new();
     public List<User> Users = new();
     public List<Site> Sites = new();
     public Dictionary<string, Drive> Drives = new();
@@ -110,8 +109,6 @@ public sealed class Tenant
     {
         var t = new Tenant { Origin = origin, DataDir = dataDir };
         var doc = JObject.Parse(File.ReadAllText(Path.Combine(dataDir, "tenants.json")));
-        foreach (var x in doc["tenants"]!)
-            t.TenantNames[(string)x["id"]!] = (string)x["name"]!;
         foreach (var x in doc["users"]!)
         {
             var u = new User

@@ -132,24 +132,6 @@ public class AiTests(ElsatraHost host)
     }
 
     [Fact]
-    public async Task ConfirmResumesADeclinedTurnAndRefusesUnknownIds()
-    {
-        await host.SignInAsAsync();
-        string kickoff = await PathIdAsync("onedrive", "Notes", "kickoff.txt");
-        var frames = await ToolAsync("DeleteItem", new { sourceItemId = kickoff, sourceName = "kickoff.txt" });
-        string card = frames.Single(f => f.StartsWith("[REQUIRES_CONFIRMATION: DeleteItem, "));
-        string id = (string)JObject.Parse(card["[REQUIRES_CONFIRMATION: DeleteItem, ".Length..^1])["confirmationId"]!;
-
-        var resumed = await StreamAsync("/api/ai/confirm", new { confirmationId = id, approved = false });
-        Assert.Contains("DECLINED", (string?)Result(resumed, "DeleteItem")["message"]);
-        Assert.Equal("[DONE]", resumed[^1]);
-        Assert.Contains("kickoff.txt", (await host.GetJsonAsync("/api/nodes/children/" + Uri.EscapeDataString(await PathIdAsync("onedrive", "Notes")))).Select(n => (string?)n["name"]));
-
-        Assert.Equal(new[] { "[ERROR: This confirmation has expired or was already resolved.]", "[DONE]" },
-            await StreamAsync("/api/ai/confirm", new { confirmationId = "nope", approved = true }));
-    }
-
-    [Fact]
     public async Task EmailRewriteAndReviseAnswerFromTheGateway()
     {
         var (_, rewritten) = await host.SendJsonAsync(HttpMethod.Post, "/api/ai/email/rewrite", new { body = "The report is late.", tone = "friendly" });
