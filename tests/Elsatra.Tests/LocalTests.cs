@@ -115,8 +115,12 @@ public class LocalTests(ElsatraHost host)
             };
             psi.Environment["DISPLAY"] = ElsatraHost.Display;
             using var xclip = Process.Start(psi)!;
-            xclip.StandardInput.Write(string.Concat(paths.Select(p => new Uri(p).AbsoluteUri + "\r\n")));
-            xclip.StandardInput.Close();
+            try
+            {
+                xclip.StandardInput.Write(string.Concat(paths.Select(p => new Uri(p).AbsoluteUri + "\r\n")));
+                xclip.StandardInput.Close();
+            }
+            catch (IOException) { } // xclip left before reading: no display yet
             await xclip.WaitForExitAsync();
             if (xclip.ExitCode == 0) return;
             await Task.Delay(250); // Xvfb still starting
