@@ -123,7 +123,7 @@ public class LocalWindowsSearchProvider : ISearchProvider
         return results;
     }
 
-    /// <summary>Converts a <c>file:C:/path</c> URL to a native <c>C:\path</c> path.</summary>
+    /// <summary>Converts a <c>file:C:/path</c> URL to a native path.</summary>
     private static string ItemUrlToPath(string itemUrl)
     {
         if (string.IsNullOrEmpty(itemUrl))
@@ -131,13 +131,13 @@ public class LocalWindowsSearchProvider : ISearchProvider
             return string.Empty;
         }
 
-        // For example "file:C:/Users/a/doc.txt" becomes "C:\Users\a\doc.txt"; a URL without the
-        // prefix only has its slashes flipped.
+        // The "file:" prefix is dropped and the slashes become the system's separator; a URL without
+        // the prefix only has its slashes turned.
         var path = itemUrl.StartsWith("file:", StringComparison.OrdinalIgnoreCase)
             ? itemUrl.Substring("file:".Length)
             : itemUrl;
 
-        return path.Replace('/', '\\');
+        return path.Replace('/', Path.DirectorySeparatorChar);
     }
 
     /// <summary>

@@ -31,13 +31,14 @@ public class LocalTests(ElsatraHost host)
     [Fact]
     public async Task SearchFindsHomeFilesByPartOfTheirNameButNotHiddenOrNoisyOnes()
     {
-        NewFile("Documents", $"report-{_tag}-final.txt");
+        var final = NewFile("Documents", $"report-{_tag}-final.txt");
         NewFile(Path.Combine(".cache", "sub"), $"report-{_tag}-cached.txt");
         NewFile("Documents", $"report-{_tag}.json");
 
         var hits = (JArray)await host.GetJsonAsync($"/api/search?q={_tag}");
-        var local = hits.Where(h => (string?)h["source"] == "Local").Select(h => (string?)h["fileName"]);
-        Assert.Equal([$"report-{_tag}-final.txt"], local);
+        var local = hits.Where(h => (string?)h["source"] == "Local").ToList();
+        Assert.Equal([$"report-{_tag}-final.txt"], local.Select(h => (string?)h["fileName"]));
+        Assert.Equal(final, (string?)local[0]["filePath"]);
     }
 
     [Fact]
