@@ -1,5 +1,6 @@
-// Stand-in for the vendor portal, under /portal (PortalApi:BaseUrl): its licence server always
-// refuses, and its telemetry endpoint accepts events and logs them.
+// Stand-in for the vendor portal, at the server's root (PortalApi:BaseUrl; TelemetryService's
+// endpoint path drops a base URL's own path): its licence server always refuses, and its
+// telemetry endpoint accepts events and logs them.
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 
@@ -7,11 +8,9 @@ namespace Elsatra.Stubs;
 
 public static class Portal
 {
-    public const string Prefix = "/portal";
-
     public static void Map(WebApplication app, Tenant tenant)
     {
-        app.MapGet(Prefix + "/api/license/status", (HttpRequest req) =>
+        app.MapGet("/api/license/status", (HttpRequest req) =>
         {
             User? user;
             lock (tenant) user = tenant.UserFromRequest(req);
@@ -19,7 +18,7 @@ public static class Portal
             return Graph.Json(new JObject { ["licensed"] = false, ["reason"] = reason }, 403);
         });
 
-        app.MapPost(Prefix + "/api/telemetry/log-event", async (HttpRequest req) =>
+        app.MapPost("/api/telemetry/log-event", async (HttpRequest req) =>
         {
             var body = await Graph.BodyAsync(req);
             foreach (var e in body["events"] ?? new JArray())

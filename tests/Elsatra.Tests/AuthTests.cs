@@ -92,6 +92,17 @@ public class AuthTests(ElsatraHost host)
     }
 
     [Fact]
+    public async Task StoppingTheProgramTellsThePortalWhoWasSignedIn()
+    {
+        await host.SignInAsAsync(ElsatraHost.Adele);
+        await host.StopProgramAsync();
+        string stubLog = File.ReadAllText(Path.Combine(host.RunDir, "stubs.log"));
+        await host.StartAsync();
+
+        Assert.Contains($"telemetry AppShutdown from {ElsatraHost.Adele}", stubLog);
+    }
+
+    [Fact]
     public async Task LicenceServerRefusalMeansUnlicensed()
     {
         await host.SignInAsAsync(ElsatraHost.Adele);

@@ -75,6 +75,13 @@ public sealed class ElsatraHost : IAsyncLifetime
         }
     }
 
+    /// <summary>SIGTERM to the program alone, as when its user stops it; start.sh then stops the stand-in.</summary>
+    public async Task StopProgramAsync()
+    {
+        Process.Start("pkill", new[] { "-TERM", "-P", _process!.Id.ToString(), "-f", @"Elsatra\.dll" })!.WaitForExit();
+        await _process.WaitForExitAsync();
+    }
+
     public async Task DisposeAsync() => await StopAsync();
 
     private string LogPath => Path.Combine(RunDir, "host.log");
