@@ -246,7 +246,8 @@ public static class Program
         finally
         {
             try { IpcService.StopServer(); }              catch { }
-            try { instanceMutex.ReleaseMutex(); instanceMutex.Dispose(); } catch { }
+            try { instanceMutex.ReleaseMutex(); } catch { }
+            instanceMutex.Dispose();
             try { telemetry.LogEventSync(TelemetryEventType.AppShutdown, "Application shutting down."); } catch { }
         }
         return 0;

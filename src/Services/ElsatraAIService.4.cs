@@ -132,9 +132,10 @@ public partial class ElsatraAIService
             var searchQuery = BuildSearchQuery(target);
             // Results are de-duplicated by NodeId, or Id when NodeId is empty. Items with neither
             // share the empty key, and the filter below drops them.
-            var results = (await Task.WhenAll(_searchProviders.Select(p => p.SearchAsync(searchQuery, userId))))
+            var results = (await Task.WhenAll(_searchProviders.Select(async p => { try { return (await p.SearchAsync(searchQuery, userId)).ToArray(); } catch { return Array.Empty<SearchResultDto>(); } })))
                 .SelectMany(s => s)
                 .Where(r => wantFolder ? r.IsFolder : !r.IsFolder)
+                .Where(r => Matches(r.FileName))
                 .GroupBy(r => (string.IsNullOrEmpty(r.NodeId) ? r.Id : r.NodeId) ?? string.Empty)
                 .Select(g => g.First())
                 .Select(r => ToMatch(r))

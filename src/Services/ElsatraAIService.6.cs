@@ -442,7 +442,7 @@ namespace Elsatra.Services
                             ["description"] = "A specific already-resolved node id (e.g. the value from a disambiguation button the user clicked). The host opens it directly, no re-resolution. Omit on a first open-by-name."
                         }
                     },
-                    ["required"] = new JArray { "targetView" }
+                    ["required"] = new JArray()
                 })
         };
     }

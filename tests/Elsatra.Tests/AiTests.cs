@@ -109,6 +109,11 @@ public class AiTests(ElsatraHost host)
         Assert.Equal(await PathIdAsync("onedrive", "Notes", "roadmap.docx"), (string?)target["entityId"]);
         Assert.Equal("[DONE]", one[^1]);
 
+        // Files that only mention "budget" in their text are hits of the search, not of the name.
+        var named = await ToolAsync("MapsAppView", new { entityType = "File", entityName = "budget" });
+        Assert.Equal(await PathIdAsync("onedrive", "Projects", "Budget", "budget-q3.txt"),
+            (string?)JObject.Parse(named.Single(f => f.StartsWith("[NAVIGATE: "))["[NAVIGATE: ".Length..^1])["entityId"]);
+
         var two = await ToolAsync("MapsAppView", new { entityType = "File", entityName = "offsite agenda" });
         Assert.Equal(new[] { "[CHOICES: offsite-agenda.txt;;offsite-agenda.txt]", "[DONE]" }, two[^2..]);
         Assert.DoesNotContain(two, f => f.StartsWith("[NAVIGATE"));
