@@ -18,7 +18,7 @@ namespace Elsatra.Services
         private PendingAction BuildPendingAction(JArray messages, ToolCallBuilder call)
         {
             JObject args;
-            string Str(string k) => (args[k] as JToken)?.ToString() ?? string.Empty;
+            string Str(string k) => args[k]?.ToString() ?? string.Empty;
 
             // Malformed arguments become an empty object, so every field below takes its default
             // and a pending action is still built.
@@ -149,40 +149,40 @@ namespace Elsatra.Services
                 // new name. Empty source ids are skipped.
                 bulk = itemArr.OfType<JObject>()
                     .Select(o => new BulkItem(
-                        (o["id"] as JToken)?.ToString() ?? string.Empty,
-                        NonEmpty((o["name"] as JToken)?.ToString(), "an item"),
-                        (o["newName"] as JToken)?.ToString() ?? string.Empty))
+                        o["id"]?.ToString() ?? string.Empty,
+                        NonEmpty(o["name"]?.ToString(), "an item"),
+                        o["newName"]?.ToString() ?? string.Empty))
                     .Where(b => b.Id.Length > 0).ToList();
             }
 
             // With no bulk list the count is 0, and the bulk prompts then show zero items.
             var count = bulk?.Count ?? 0;
-            string reason2;
+            string summary;
             switch (name)
             {
-                case "MoveItem":              reason2 = $"Move \"{sourceName}\" to \"{destName}\"?"; break;
-                case "CopyItem":              reason2 = $"Copy \"{sourceName}\" to \"{destName}\"?"; break;
-                case "CreateFolder":          reason2 = $"Create a new folder \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
-                case "CreateFile":            reason2 = $"Create a new file \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
-                case "CreateFolders":         reason2 = $"Create these {count} folders in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
-                case "CreateFiles":           reason2 = $"Create these {count} files in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
-                case "DeleteItem":            reason2 = "Delete \"" + sourceName + "\"? It will be moved to the recycle bin."; break;
-                case "RenameItem":            reason2 = $"Rename \"{sourceName}\" to \"{NonEmpty(newItemName, "a new name")}\"?"; break;
-                case "DeleteItems":           reason2 = $"Delete these {count} items — {FormatNameList(bulk, b => b.Name)}? They will be moved to the recycle bin."; break;
-                case "RenameItems":           reason2 = $"Rename these {count} items — {FormatNameList(bulk, b => $"{b.Name} → {b.NewName}")}?"; break;
-                case "MoveItems":             reason2 = $"Move these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
-                case "CopyItems":             reason2 = $"Copy these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "MoveItem":              summary = $"Move \"{sourceName}\" to \"{destName}\"?"; break;
+                case "CopyItem":              summary = $"Copy \"{sourceName}\" to \"{destName}\"?"; break;
+                case "CreateFolder":          summary = $"Create a new folder \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
+                case "CreateFile":            summary = $"Create a new file \"{NonEmpty(newItemName, "Untitled")}\" in \"{destName}\"?"; break;
+                case "CreateFolders":         summary = $"Create these {count} folders in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "CreateFiles":           summary = $"Create these {count} files in \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "DeleteItem":            summary = "Delete \"" + sourceName + "\"? It will be moved to the recycle bin."; break;
+                case "RenameItem":            summary = $"Rename \"{sourceName}\" to \"{NonEmpty(newItemName, "a new name")}\"?"; break;
+                case "DeleteItems":           summary = $"Delete these {count} items — {FormatNameList(bulk, b => b.Name)}? They will be moved to the recycle bin."; break;
+                case "RenameItems":           summary = $"Rename these {count} items — {FormatNameList(bulk, b => $"{b.Name} → {b.NewName}")}?"; break;
+                case "MoveItems":             summary = $"Move these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "CopyItems":             summary = $"Copy these {count} items to \"{destName}\" — {FormatNameList(bulk, b => b.Name)}?"; break;
                 // ArchiveItems uses newItemName as the name of the folder it creates, defaulting
                 // to "Archive".
-                case "ArchiveItems":          reason2 = $"Create the folder \"{NonEmpty(newItemName, "Archive")}\" in \"{destName}\" and move these {count} items into it — {FormatNameList(bulk, b => b.Name)}?"; break;
-                case "RestoreFileVersion":    reason2 = $"Restore \"{sourceName}\" to its version from {NonEmpty(Str("versionLabel"), "the selected time")}?"; break;
-                case "RestoreRecycleItem":    reason2 = "Restore \"" + sourceName + "\" from the recycle bin to its original location?"; break;
+                case "ArchiveItems":          summary = $"Create the folder \"{NonEmpty(newItemName, "Archive")}\" in \"{destName}\" and move these {count} items into it — {FormatNameList(bulk, b => b.Name)}?"; break;
+                case "RestoreFileVersion":    summary = $"Restore \"{sourceName}\" to its version from {NonEmpty(Str("versionLabel"), "the selected time")}?"; break;
+                case "RestoreRecycleItem":    summary = "Restore \"" + sourceName + "\" from the recycle bin to its original location?"; break;
                 // Unrecognised tool names still produce a pending action, just with a generic
                 // prompt.
-                default:                      reason2 = "Apply this change?"; break;
+                default:                      summary = "Apply this change?"; break;
             }
 
-            return new PendingAction(messages, call.Id, name, sourceId, sourceName, destId, destName, newItemName, reason2, bulk);
+            return new PendingAction(messages, call.Id, name, sourceId, sourceName, destId, destName, newItemName, summary, bulk);
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Elsatra.Services
                 case "SearchWorkspace":
                 {
                     var args = JObject.Parse(call.Arguments.ToString());
-                    var query = ((args["query"] as JToken)?.ToString() ?? string.Empty).Trim();
+                    var query = (args["query"]?.ToString() ?? string.Empty).Trim();
                     var filters = ParseSearchFilters(args);
                     return await ExecuteGraphSearchAsync(query, filters, ct);
                 }
@@ -207,36 +207,36 @@ namespace Elsatra.Services
                     return await PlanTransferAsync(call, ct);
                 case "ListFileVersions":
                 {
-                    var args0 = JObject.Parse(call.Arguments.ToString());
-                    var fileId0 = ((args0["fileId"] as JToken)?.ToString() ?? string.Empty).Trim();
-                    if (string.IsNullOrWhiteSpace(fileId0))
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var fileId = (args["fileId"]?.ToString() ?? string.Empty).Trim();
+                    if (string.IsNullOrWhiteSpace(fileId))
                         return JsonConvert.SerializeObject(new { error = "No fileId provided." });
                     try
                     {
-                        var versions0 = await _graph.GetFileVersionsForApiAsync(fileId0);
+                        var versions = await _graph.GetFileVersionsForApiAsync(fileId);
                         return JsonConvert.SerializeObject(new
                         {
-                            versions = versions0.Select(v => new { id = v.Id, lastModified = v.LastModified, modifiedBy = v.ModifiedBy, size = v.Size })
+                            versions = versions.Select(v => new { id = v.Id, lastModified = v.LastModified, modifiedBy = v.ModifiedBy, size = v.Size })
                         });
                     }
                     catch (Exception ex) { return JsonConvert.SerializeObject(new { error = FriendlyError(ex) }); }
                 }
                 case "SearchRecycleBin":
                 {
-                    var args5 = JObject.Parse(call.Arguments.ToString());
-                    var driveId5 = ((args5["driveId"] as JToken)?.ToString() ?? string.Empty).Trim();
-                    var folderName5 = ((args5["folderName"] as JToken)?.ToString() ?? string.Empty).Trim();
-                    var query5 = ((args5["query"] as JToken)?.ToString() ?? string.Empty).Trim();
-                    if (driveId5.Length == 0)
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var driveId = (args["driveId"]?.ToString() ?? string.Empty).Trim();
+                    var folderName = (args["folderName"]?.ToString() ?? string.Empty).Trim();
+                    var query = (args["query"]?.ToString() ?? string.Empty).Trim();
+                    if (driveId.Length == 0)
                         return JsonConvert.SerializeObject(new { error = "No driveId (scope) provided." });
                     try
                     {
                         // Pull the recycle-bin items for the scope, then filter them locally on the model's params.
-                        var items = (await _recycle.GetRecycleBinForDriveAsync(driveId5)).AsEnumerable();
-                        if (folderName5.Length > 0)
-                            items = items.Where(i => i.OriginalLocation.Contains(folderName5, StringComparison.OrdinalIgnoreCase));
-                        if (query5.Length > 0)
-                            items = items.Where(i => i.Name.Contains(query5, StringComparison.OrdinalIgnoreCase));
+                        var items = (await _recycle.GetRecycleBinForDriveAsync(driveId)).AsEnumerable();
+                        if (folderName.Length > 0)
+                            items = items.Where(i => i.OriginalLocation.Contains(folderName, StringComparison.OrdinalIgnoreCase));
+                        if (query.Length > 0)
+                            items = items.Where(i => i.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
 
                         return JsonConvert.SerializeObject(new
                         {
@@ -255,43 +255,43 @@ namespace Elsatra.Services
                 }
                 case "LookupPerson":
                 {
-                    var argsP = JObject.Parse(call.Arguments.ToString());
-                    var nameP = ((argsP["name"] as JToken)?.ToString() ?? string.Empty).Trim();
-                    if (string.IsNullOrWhiteSpace(nameP))
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var name = (args["name"]?.ToString() ?? string.Empty).Trim();
+                    if (string.IsNullOrWhiteSpace(name))
                         return JsonConvert.SerializeObject(new { matches = Array.Empty<object>() });
-                    var peopleP = await _graph.SearchPeopleAsync(nameP, 6, true);
+                    var people = await _graph.SearchPeopleAsync(name, 6, true);
                     return JsonConvert.SerializeObject(new
                     {
-                        matches = peopleP.Select(p => new { displayName = p.DisplayName, email = p.Email, jobTitle = p.JobTitle })
+                        matches = people.Select(p => new { displayName = p.DisplayName, email = p.Email, jobTitle = p.JobTitle })
                     });
                 }
                 case "ReadFileContent":
                 {
-                    var args6 = JObject.Parse(call.Arguments.ToString());
-                    var fileId6 = ((args6["fileId"] as JToken)?.ToString() ?? string.Empty);
-                    if (string.IsNullOrWhiteSpace(fileId6))
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var fileId = args["fileId"]?.ToString() ?? string.Empty;
+                    if (string.IsNullOrWhiteSpace(fileId))
                         return JsonConvert.SerializeObject(new { error = "No fileId provided." });
-                    return await _graph.ReadFileContentAsync(fileId6);
+                    return await _graph.ReadFileContentAsync(fileId);
                 }
                 case "RankFiles":
                 {
-                    var args7 = JObject.Parse(call.Arguments.ToString());
-                    var sortBy = ((args7["sortBy"] as JToken)?.ToString() ?? "size");
-                    var order = ((args7["order"] as JToken)?.ToString() ?? "desc");
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var sortBy = args["sortBy"]?.ToString() ?? "size";
+                    var order = args["order"]?.ToString() ?? "desc";
                     // A missing or non-integer limit becomes 5. Any integer that parses is passed
                     // on unchanged.
-                    var limit = int.TryParse((args7["limit"] as JToken)?.ToString(), out var l) ? l : 5;
-                    var scopeQuery = ((args7["scopeQuery"] as JToken)?.ToString() ?? string.Empty);
+                    var limit = int.TryParse(args["limit"]?.ToString(), out var l) ? l : 5;
+                    var scopeQuery = args["scopeQuery"]?.ToString() ?? string.Empty;
                     return await ExecuteRankFilesAsync(sortBy, order, limit, scopeQuery, ct);
                 }
                 case "EnumerateFolder":
                 {
-                    var args8 = JObject.Parse(call.Arguments.ToString());
-                    var folderId8 = ((args8["folderId"] as JToken)?.ToString() ?? string.Empty);
-                    if (string.IsNullOrWhiteSpace(folderId8))
+                    var args = JObject.Parse(call.Arguments.ToString());
+                    var folderId = args["folderId"]?.ToString() ?? string.Empty;
+                    if (string.IsNullOrWhiteSpace(folderId))
                         return JsonConvert.SerializeObject(new { error = "No folderId provided." });
-                    var limit8 = int.TryParse((args8["limit"] as JToken)?.ToString(), out var l8) ? l8 : 20;
-                    return await _graph.EnumerateFolderAsync(folderId8, limit8);
+                    var limit = int.TryParse(args["limit"]?.ToString(), out var l) ? l : 20;
+                    return await _graph.EnumerateFolderAsync(folderId, limit);
                 }
                 default:
                     // Unknown tools answer the model with an error object instead of throwing.
@@ -306,7 +306,7 @@ namespace Elsatra.Services
             try
             {
                 List<string> exts = null;
-                var fileType = (args["fileType"] as JToken)?.ToString();
+                var fileType = args["fileType"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(fileType))
                 {
                     // Example: "PDF, .docx;pdf" becomes ["pdf", "docx"] once it is trimmed,
@@ -318,11 +318,11 @@ namespace Elsatra.Services
                 }
                 // Dates that don't parse leave that bound unset rather than failing the whole
                 // search.
-                DateTimeOffset? modAfter = DateTimeOffset.TryParse((args["modifiedAfter"] as JToken)?.ToString(), out var a) ? a : (DateTimeOffset?)null;
-                DateTimeOffset? modBefore = DateTimeOffset.TryParse((args["modifiedBefore"] as JToken)?.ToString(), out var b) ? b : (DateTimeOffset?)null;
+                DateTimeOffset? modAfter = DateTimeOffset.TryParse(args["modifiedAfter"]?.ToString(), out var a) ? a : null;
+                DateTimeOffset? modBefore = DateTimeOffset.TryParse(args["modifiedBefore"]?.ToString(), out var b) ? b : null;
                 // Negative or non-numeric sizes are dropped, leaving that bound unset.
-                long? minSize = long.TryParse((args["minSizeBytes"] as JToken)?.ToString(), out var s1) && s1 >= 0 ? s1 : (long?)null;
-                long? maxSize = long.TryParse((args["maxSizeBytes"] as JToken)?.ToString(), out var s2) && s2 >= 0 ? s2 : (long?)null;
+                long? minSize = long.TryParse(args["minSizeBytes"]?.ToString(), out var s1) && s1 >= 0 ? s1 : null;
+                long? maxSize = long.TryParse(args["maxSizeBytes"]?.ToString(), out var s2) && s2 >= 0 ? s2 : null;
                 return new SearchFilters(exts, modAfter, modBefore, minSize, maxSize);
             }
             catch
