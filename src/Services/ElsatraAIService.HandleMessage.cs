@@ -14,7 +14,7 @@ namespace Elsatra.Services;
 /// one by one once the round's stream ends:
 ///
 /// - ComposeEmail / ShareToTeams don't send directly but emit an editable
-///   draft card and end the turn; MapsAppView emits map-app frames.
+///   draft card and end the turn; MapsAppView emits navigate frames.
 /// - Mutating tools run at once when they need no confirmation, and their
 ///   result is fed back to the model for the next round.
 /// - Mutations that need confirmation park behind a single card; the round's
@@ -102,7 +102,7 @@ public partial class ElsatraAIService
                     catch (JsonException) { continue; }
                     if (delta is null) continue;
 
-                    var text = delta[("content")]?.ToString();
+                    var text = delta["content"]?.ToString();
 
                     if (!string.IsNullOrEmpty(text))
                     {
@@ -130,10 +130,10 @@ public partial class ElsatraAIService
             // that answer them, because the chat protocol matches results to calls by id.
             messages.Add(AssistantToolCallMsg(assistantText.ToString(), toolCalls.Values));
 
-            var deferCompletedReads = false;
+            var parked = false;
             // Holds the ids of calls that already have a result. Route B adds deferred rows only
             // for ids not in this set.
-            var deferred = new HashSet<string>();
+            var answered = new HashSet<string>();
 
             foreach (var call in toolCalls.Values)
             {
@@ -144,10 +144,10 @@ public partial class ElsatraAIService
                     JObject cArgs;
                     try { cArgs = JObject.Parse(call.Arguments.ToString()); }
                     catch { cArgs = new JObject(); }
-                    var recipients = (cArgs[("toRecipients")] as JArray)?
+                    var recipients = (cArgs["toRecipients"] as JArray)?
                         .Select(t => t.ToString()).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray() ?? Array.Empty<string>();
-                    var draftSubject = cArgs[("subject")]?.ToString() ?? string.Empty;
-                    var draftBody = cArgs[("body")]?.ToString() ?? string.Empty;
+                    var draftSubject = cArgs["subject"]?.ToString() ?? string.Empty;
+                    var draftBody = cArgs["body"]?.ToString() ?? string.Empty;
 
                     try
                     {
@@ -162,7 +162,7 @@ public partial class ElsatraAIService
                     }
                     catch { }
 
-                    var attachmentItemIds = (cArgs[("attachmentItemIds")] as JArray)?
+                    var attachmentItemIds = (cArgs["attachmentItemIds"] as JArray)?
                         .Select(t => t.ToString()).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray() ?? Array.Empty<string>();
                     var attachments = new JArray();
                     // Attachments whose name lookup comes back blank are dropped from the card.
@@ -192,9 +192,9 @@ public partial class ElsatraAIService
                     JObject stArgs;
                     try { stArgs = JObject.Parse(call.Arguments.ToString()); }
                     catch { stArgs = new JObject(); }
-                    var draftBody = stArgs[("message")]?.ToString() ?? string.Empty;
-                    var draftSubject = (stArgs[("targetName")]?.ToString() ?? string.Empty).Trim();
-                    var attachmentItemIds = (stArgs[("attachmentItemIds")] as JArray)?
+                    var draftBody = stArgs["message"]?.ToString() ?? string.Empty;
+                    var targetName = (stArgs["targetName"]?.ToString() ?? string.Empty).Trim();
+                    var attachmentItemIds = (stArgs["attachmentItemIds"] as JArray)?
                         .Select(t => t.ToString()).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray() ?? Array.Empty<string>();
 
                     var attachments = new JArray();
@@ -214,12 +214,12 @@ public partial class ElsatraAIService
                     // With no target name, no lookup runs and the card opens with no recipient.
                     // Otherwise only the top search hit is preselected, and a failed search also
                     // leaves it empty.
-                    if (draftSubject.Length > 0)
+                    if (targetName.Length > 0)
                     {
-                        yield return Frame.Status($"Looking up {NoBrackets(draftSubject)}...");
+                        yield return Frame.Status($"Looking up {NoBrackets(targetName)}...");
 
                         List<GraphService.TeamsTargetDto> found;
-                        try { found = await _graph.SearchTeamsTargetsAsync(draftSubject, 5, true); }
+                        try { found = await _graph.SearchTeamsTargetsAsync(targetName, 5, true); }
                         catch { found = new(); }
 
                         var top = found.FirstOrDefault();
@@ -252,51 +252,51 @@ public partial class ElsatraAIService
                     JObject mArgs;
                     try { mArgs = JObject.Parse(call.Arguments.ToString()); }
                     catch { mArgs = new JObject(); }
-                    var targetView = mArgs[("targetView")]?.ToString() ?? "Explorer";
-                    var draftSubject = (mArgs[("entityType")]?.ToString() ?? string.Empty).Trim();
-                    var entityIdForMap = (mArgs[("entityId")]?.ToString() ?? string.Empty).Trim();
-                    var draftBody = (mArgs[("entityName")]?.ToString() ?? string.Empty).Trim();
-                    var entityUrlForMap = (mArgs[("entityUrl")]?.ToString() ?? string.Empty).Trim();
+                    var targetView = mArgs["targetView"]?.ToString() ?? "Explorer";
+                    var entityType = (mArgs["entityType"]?.ToString() ?? string.Empty).Trim();
+                    var entityId = (mArgs["entityId"]?.ToString() ?? string.Empty).Trim();
+                    var entityName = (mArgs["entityName"]?.ToString() ?? string.Empty).Trim();
+                    var entityUrl = (mArgs["entityUrl"]?.ToString() ?? string.Empty).Trim();
                     // Unlike the draft tools, the map call's result is recorded up front and
                     // always reports ok, even when the lookup below finds nothing.
                     messages.Add(ToolMsg(call.Id, JsonConvert.SerializeObject(new
                     {
-                        ok = true, targetView, entityType = draftSubject, entityName = draftBody
+                        ok = true, targetView, entityType, entityName
                     })));
 
                     // Only the not-found and ambiguous branches emit "[DONE]". The branches that
                     // open the map end with the map frames alone.
-                    if (string.IsNullOrWhiteSpace(draftSubject))
+                    if (string.IsNullOrWhiteSpace(entityType))
                     {
-                        foreach (var frame in StreamNavigateResponse(targetView, string.Empty, entityIdForMap, draftBody, entityUrlForMap))
+                        foreach (var frame in StreamNavigateResponse(targetView, string.Empty, entityId, entityName, entityUrl))
                         {
                             yield return frame;
                         }
                     }
-                    else if (!string.IsNullOrWhiteSpace(entityIdForMap))
+                    else if (!string.IsNullOrWhiteSpace(entityId))
                     {
                         foreach (var frame in StreamNavigateResponse(
-                            ResolveEntityType(draftSubject), draftSubject, entityIdForMap, draftBody, entityUrlForMap))
+                            ResolveEntityType(entityType), entityType, entityId, entityName, entityUrl))
                         {
                             yield return frame;
                         }
                     }
                     else
                     {
-                        var typeWord = draftSubject.ToLowerInvariant();
+                        var typeWord = entityType.ToLowerInvariant();
                         // Bracketed tokens such as [DONE] and [CHOICES: …] are control markers in
                         // this stream, and model-supplied names pass through NoBrackets before
                         // being shown.
-                        yield return Frame.Status($"Searching for the {typeWord} '{NoBrackets(draftBody)}'...");
+                        yield return Frame.Status($"Searching for the {typeWord} '{NoBrackets(entityName)}'...");
 
                         List<EntityMatch> resolved;
-                        try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, loose: false); }
+                        try { resolved = await ResolveEntitiesAsync(entityType, entityName, ct, loose: false); }
                         catch { resolved = new(); }
 
-                        // Retries once with preferDocuments when the first pass finds nothing.
+                        // Retries once with the loose match when the first pass finds nothing.
                         if (resolved.Count == 0)
                         {
-                            try { resolved = await ResolveEntitiesAsync(draftSubject, draftBody, ct, loose: true); }
+                            try { resolved = await ResolveEntitiesAsync(entityType, entityName, ct, loose: true); }
                             catch { resolved = new(); }
                         }
 
@@ -311,12 +311,12 @@ public partial class ElsatraAIService
                         }
                         else if (resolved.Count == 0)
                         {
-                            yield return $"I couldn't find a {typeWord} named \"{NoBrackets(draftBody)}\" in your workspace.";
+                            yield return $"I couldn't find a {typeWord} named \"{NoBrackets(entityName)}\" in your workspace.";
                             yield return "[DONE]";
                         }
                         else
                         {
-                            yield return $"There are {resolved.Count} {typeWord}s named \"{NoBrackets(draftBody)}\". Which one would you like to open?";
+                            yield return $"There are {resolved.Count} {typeWord}s named \"{NoBrackets(entityName)}\". Which one would you like to open?";
                             // Example: two matches give "[CHOICES: Q3 Plan;;Q3 Plan]". A name
                             // containing ";;" would split into extra choices.
                             yield return $"[CHOICES: {string.Join(";;", resolved.Select(m => m.Name))}]";
@@ -338,15 +338,15 @@ public partial class ElsatraAIService
                 // --- Route A: execute immediately, result fed back in this round ---
                 if (IsMutatingTool(call.Name) && runsImmediately)
                 {
-                    var now = BuildPendingAction(messages, call);
+                    var action = BuildPendingAction(messages, call);
 
-                    yield return Frame.Status(ConfirmStatus(now));
+                    yield return Frame.Status(ConfirmStatus(action));
 
                     object outcome;
                     Exception? pendingError = null;
                     // A failed mutation becomes { success = false } with a FriendlyError message,
                     // so the model sees the failure next round instead of the turn ending.
-                    try { outcome = await ExecutePendingAsync(now); }
+                    try { outcome = await ExecutePendingAsync(action); }
                     catch (Exception ex)
                     {
                         pendingError = ex;
@@ -361,7 +361,7 @@ public partial class ElsatraAIService
                     messages.Add(ToolMsg(call.Id, JsonConvert.SerializeObject(outcome)));
                     // Marks the call as answered so a later park in this round adds no second
                     // result for it.
-                    deferred.Add(call.Id);
+                    answered.Add(call.Id);
                     continue;
                 }
 
@@ -388,7 +388,7 @@ public partial class ElsatraAIService
                             try
                             {
                                 var content = await _graph.ReadFileContentAsync(pending.SourceItemId);
-                                beforeText = JObject.Parse(content)[("content")]?.ToString() ?? string.Empty;
+                                beforeText = JObject.Parse(content)["content"]?.ToString() ?? string.Empty;
                             }
                             catch { }
                         }
@@ -457,14 +457,14 @@ public partial class ElsatraAIService
                     // Calls of this round still without a result get a deferred row in the parked action.
                     foreach (var rest in toolCalls.Values)
                     {
-                        if (rest.Id != call.Id && !deferred.Contains(rest.Id))
+                        if (rest.Id != call.Id && !answered.Contains(rest.Id))
                         {
                             pending.Messages.Add(ToolMsg(rest.Id, DeferredToolResult));
-                            deferred.Add(rest.Id);
+                            answered.Add(rest.Id);
                         }
                     }
 
-                    deferCompletedReads = true;
+                    parked = true;
                     break;
                 }
 
@@ -489,12 +489,12 @@ public partial class ElsatraAIService
                 }
 
                 messages.Add(ToolMsg(call.Id, result));
-                deferred.Add(call.Id);
+                answered.Add(call.Id);
             }
 
             // A parked round ends the stream without "[DONE]", so the confirmation card is the
             // last frame.
-            if (deferCompletedReads)
+            if (parked)
             {
                 yield break;
             }
