@@ -11,8 +11,8 @@ public partial class ElsatraAIService
         switch (p.Op)
         {
             case "MoveItem":
-                // The single move passes "fail" as its conflict behaviour, while the bulk move at
-                // 41 passes none.
+                // The single move passes "fail" as its conflict behaviour, while the bulk move
+                // passes none.
                 await _graph.MoveItemAsync(p.SourceItemId, p.DestinationFolderId, "fail");
                 return new { success = true, operation = "move", item = p.SourceName, to = p.DestinationName };
             case "CopyItem":
@@ -136,7 +136,7 @@ public partial class ElsatraAIService
             return new { success = false, operation = "transfer", error = "No files were supplied to transfer." };
         // The 50-file cap is checked only after the plan has already been removed.
         if (items.Count > 50)
-            return new { success = false, operation = "transfer", error = $"You can transfer up to {50} files at once (this selection has {items.Count})." };
+            return new { success = false, operation = "transfer", error = $"You can transfer up to 50 files at once (this selection has {items.Count})." };
 
         string sourceAccountId = string.IsNullOrEmpty(plan.SourceAccountId) ? _auth.ActiveAccountId : plan.SourceAccountId;
         if (string.IsNullOrEmpty(sourceAccountId))
@@ -392,7 +392,7 @@ public partial class ElsatraAIService
         bool ready = accountResolved && resolvedFolderId != null && !hasConflicts && srcFiles.Count > 0;
 
         // The plan is stored under a looser test than 'ready'. Pending conflicts or a named folder
-        // that wasn't found still store a plan, and the latter falls back to rootId at 343. Only
+        // that wasn't found still store a plan, and the latter falls back to rootId. Only
         // an unresolved account, no files, no root, or several candidate folders leave nothing
         // stored.
         if (accountResolved && destFolderId != null && srcFiles.Count > 0 && (folderCandidates == null))
