@@ -20,14 +20,14 @@ public static class AzurePromptGuard
 }
 
 /// <summary>The planner envelope of a standard (unscoped) command request.</summary>
-public static class Obfuscation
+public static class StandardPlanner
 {
     public static void AttachStandardPlannerEnvelope(JObject payload)
         => payload["planner"] = new JObject { ["mode"] = "standard" };
 }
 
 /// <summary>The planner of a scoped-model command request.</summary>
-public static class ClientIdentity
+public static class AutonomousPlanner
 {
     /// <summary>The tools the planner may use, and whether the user asked for a destructive action.</summary>
     public static JToken BuildAutonomousPlanner(JArray tools, bool explicitDestructiveIntent) => new JObject

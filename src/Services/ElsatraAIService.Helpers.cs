@@ -8,7 +8,7 @@ namespace Elsatra.Services;
 
 public partial class ElsatraAIService
 {
-    private struct EV
+    private struct ArgumentParts
     {
         public ToolCallBuilder call;
         public List<string> parts;

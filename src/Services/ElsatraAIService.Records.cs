@@ -72,7 +72,7 @@ namespace Elsatra.Services
             yield return "[DONE]";
         }
 
-        private static void AddIfPresent(string argKey, string label, ref EV a)
+        private static void AddIfPresent(string argKey, string label, ref ArgumentParts a)
         {
             var v = TryGetArg(a.call, argKey);
             // Blank or missing arguments add nothing.

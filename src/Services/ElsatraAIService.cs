@@ -670,11 +670,11 @@ OPERATING RULES:
         };
         if (standardize)
         {
-            Obfuscation.AttachStandardPlannerEnvelope(payload);
+            StandardPlanner.AttachStandardPlannerEnvelope(payload);
         }
         else
         {
-            payload["planner"] = ClientIdentity.BuildAutonomousPlanner(PlannerTools, explicitDestructiveIntent);
+            payload["planner"] = AutonomousPlanner.BuildAutonomousPlanner(PlannerTools, explicitDestructiveIntent);
             payload["plannerCatalog"] = new JObject
             {
                 ["cacheNamespace"] = _opts.PlannerCatalogId,

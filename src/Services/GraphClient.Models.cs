@@ -15,7 +15,7 @@ public record PasteStatus(
 
 public record MoveFilesResult(int Moved, int Failed, string? FirstError);
 
-/// <summary>Thrown by <see cref="IGraphClient" /> methods when Microsoft Graph
+/// <summary>Thrown by <see cref="GraphService" /> methods when Microsoft Graph
 /// returns a non-success response. Carries the original status code and body
 /// so callers can decide how to recover from the failure, or surface a clean
 /// message to the user.</summary>
