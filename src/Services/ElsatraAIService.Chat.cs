@@ -23,14 +23,14 @@ public partial class ElsatraAIService
         {
             yield return Frame.Error("The Elsatra AI service is not configured (missing AzureOpenAI settings).");
             // Early exits still end with the "[DONE]" terminator after the error frame.
-            yield return "[DONE]";
+            yield return Frame.Done;
             yield break;
         }
 
         if (history is null || history.Count == 0)
         {
             yield return Frame.Error("No prompt provided.");
-            yield return "[DONE]";
+            yield return Frame.Done;
             yield break;
         }
 

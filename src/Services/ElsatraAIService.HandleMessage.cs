@@ -122,7 +122,7 @@ public partial class ElsatraAIService
             // No tool calls means the streamed text was the final answer.
             if (toolCalls.Count == 0)
             {
-                yield return "[DONE]";
+                yield return Frame.Done;
                 yield break;
             }
 
@@ -184,7 +184,7 @@ public partial class ElsatraAIService
                     emailDraft ["body"]        = draftBody;
                     emailDraft ["attachments"] = attachments;
                     yield return Frame.ComposeEmail(emailDraft);
-                    yield return "[DONE]";
+                    yield return Frame.Done;
                     yield break;
                 }
                 if (call.Name == "ShareToTeams")
@@ -243,7 +243,7 @@ public partial class ElsatraAIService
                     teamsDraft ["attachments"] = attachments;
                     teamsDraft ["targets"]     = targets;
                     yield return Frame.ComposeTeams(teamsDraft);
-                    yield return "[DONE]";
+                    yield return Frame.Done;
                     yield break;
                 }
 
@@ -312,7 +312,7 @@ public partial class ElsatraAIService
                         else if (resolved.Count == 0)
                         {
                             yield return $"I couldn't find a {typeWord} named \"{NoBrackets(entityName)}\" in your workspace.";
-                            yield return "[DONE]";
+                            yield return Frame.Done;
                         }
                         else
                         {
@@ -320,7 +320,7 @@ public partial class ElsatraAIService
                             // Example: two matches give "[CHOICES: Q3 Plan;;Q3 Plan]". A name
                             // containing ";;" would split into extra choices.
                             yield return $"[CHOICES: {string.Join(";;", resolved.Select(m => m.Name))}]";
-                            yield return "[DONE]";
+                            yield return Frame.Done;
                         }
                     }
                     yield break;
@@ -502,6 +502,6 @@ public partial class ElsatraAIService
 
         // Reached after a request or status error, or when all six rounds produced tool calls. In
         // the latter case the model never answers the last round's results.
-        yield return "[DONE]";
+        yield return Frame.Done;
     }
 }

@@ -69,7 +69,7 @@ namespace Elsatra.Services
             // stream. The iterator is lazy, so nothing is built until it is enumerated.
             yield return Frame.Status(status);
             yield return Frame.Navigate(p);
-            yield return "[DONE]";
+            yield return Frame.Done;
         }
 
         private static void AddIfPresent(string argKey, string label, ref ArgumentParts a)
