@@ -276,7 +276,7 @@ public partial class ElsatraAIService
                     else if (!string.IsNullOrWhiteSpace(entityId))
                     {
                         foreach (var frame in StreamNavigateResponse(
-                            ResolveEntityType(entityType), entityType, entityId, entityName, entityUrl))
+                            EntityViewName(entityType), entityType, entityId, entityName, entityUrl))
                         {
                             yield return frame;
                         }
@@ -304,7 +304,7 @@ public partial class ElsatraAIService
                         {
                             var match = resolved[0];
                             foreach (var frame in StreamNavigateResponse(
-                                ResolveEntityType(match.Type), match.Type, match.Id, match.Name, match.Url))
+                                EntityViewName(match.Type), match.Type, match.Id, match.Name, match.Url))
                             {
                                 yield return frame;
                             }

@@ -45,7 +45,7 @@ namespace Elsatra.Services
         /// Only "File", in any case, maps to OfficePreview; null and every other value map to
         /// Explorer.
         /// </summary>
-        internal static string ResolveEntityType(string etype) =>
+        internal static string EntityViewName(string etype) =>
             string.Equals(etype, "File", StringComparison.OrdinalIgnoreCase) ? "OfficePreview" : "Explorer";
 
         internal static IEnumerable<string> StreamNavigateResponse(
